@@ -1,0 +1,11 @@
+namespace sydaZo.IPSIO
+{
+    public enum IPSIOQueryType
+    {
+        /// <summary>
+        /// Kind of IPSIO query.
+        /// </summary>
+        ID,
+        REV
+    }
+}
