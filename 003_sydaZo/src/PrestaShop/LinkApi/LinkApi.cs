@@ -141,7 +141,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
         public void SetResyncStocksAndPrices()
         {
-            SetResyncElements("promos", "stocks", "warehouse");
+            SetResyncElements("promos", "stocks", "warehouses");
         }
 
         public void SetResyncCustomers()

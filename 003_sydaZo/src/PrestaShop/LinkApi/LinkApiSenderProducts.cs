@@ -320,7 +320,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     var taxMultiplier = 1 + Convert.ToDecimal(GetPrefetchLibelle(ctx, PrefetchData.Taxe1, data[indexes["mo_no_groupe_taxe"]]), CultureInfo.InvariantCulture);
 
                     xmlOutput.WriteElementString("reference", _API.TTPGenericRef(data[indexes["mo_code_modele"]]));
-                    xmlOutput.WriteElementString("name", _API.TTPGenericRef(LinkApi.FirstNotNull(new[] { Convert.ToString(data[indexes["simo_libelle"]]), Convert.ToString(data[indexes["libelle"]]), Convert.ToString(data[indexes["mo_code_modele"]]) })));
+                    xmlOutput.WriteElementString("name", _API.TTPGenericRef(LinkApi.FirstNotNull(new[] { Convert.ToString(data[indexes["simo_libelle"]]), Convert.ToString(data[indexes["mo_libelle"]]), Convert.ToString(data[indexes["mo_code_modele"]]) })));
                     xmlOutput.WriteElementString("manufacturer", GetPrefetchLibelle(ctx, PrefetchData.Marque, data[indexes["mo_no_marque"]]));
                     xmlOutput.WriteElementString("rayon", GetPrefetchLibelle(ctx, PrefetchData.Rayon, data[indexes["ray_no_rayon"]]));
                     xmlOutput.WriteElementString("famille", GetPrefetchLibelle(ctx, PrefetchData.Famille, data[indexes["fam_no_famille"]]));
