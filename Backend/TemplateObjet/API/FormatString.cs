@@ -1,0 +1,28 @@
+using System.Text.RegularExpressions;
+
+namespace TemplateObjet.API
+{
+    public static class FormatString
+    {
+        private static readonly Regex _Mail = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s.]+$", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Cuts the text to at most maxLength characters, the last one being the ellipsis when it
+        /// was cut.
+        /// </summary>
+        public static string Trunc(string s, int maxLength, char ellipsis)
+        {
+            if (s == null || s.Length <= maxLength)
+                return s;
+            return s.Substring(0, maxLength - 1) + ellipsis;
+        }
+
+        /// <summary>
+        /// Syntax check of one e-mail address.
+        /// </summary>
+        public static bool IsMail(string s)
+        {
+            return s != null && _Mail.IsMatch(s.Trim());
+        }
+    }
+}
