@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Stand-in for the web shop's "link module" (module prestashoppolarislink).
+# Stand-in for the web shop's "link module".
 # The shop itself is a host program that is not rebuilt here; this script answers
 # the HTTP calls that the C# client (src/PrestaShop/LinkApi/LinkApi.cs and
 # LinkApiSender*.cs) makes to the module, and keeps what it receives in a folder.
