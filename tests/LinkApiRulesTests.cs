@@ -14,28 +14,8 @@ namespace Backend.Tests
     /// <summary>
     /// The rules the PrestaShop jobs rest on: checkpoints, batch size, levels, texts, errors.
     /// </summary>
-    public class LinkApiRulesTests : IDisposable
+    public class LinkApiRulesTests : LinkApiTestBase
     {
-        private readonly StringWriter _Log = new StringWriter();
-        private readonly ContexteMetier _Ctx;
-        private readonly LinkModuleStandIn _Shop = new LinkModuleStandIn();
-
-        public LinkApiRulesTests()
-        {
-            TestSite.ResetDatabase();
-            _Ctx = TestSite.Context(_Log);
-        }
-
-        public void Dispose()
-        {
-            _Shop.Dispose();
-        }
-
-        private LinkApi Api(PrestaShopWebSiteConfiguration configuration = null)
-        {
-            return new LinkApi(_Ctx, configuration ?? TestSite.Configuration(_Shop.Url));
-        }
-
         private string[] SentWarehouses(int batch)
         {
             return _Shop.Batches("warehouse")[batch].Elements("manufacturer").Select(e => (string)e.Element("ref")).ToArray();

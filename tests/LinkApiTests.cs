@@ -13,28 +13,8 @@ namespace Backend.Tests
     /// The jobs of the PrestaShop link, run on the sample data against the link module's
     /// stand-in.
     /// </summary>
-    public class LinkApiTests : IDisposable
+    public class LinkApiTests : LinkApiTestBase
     {
-        private readonly StringWriter _Log = new StringWriter();
-        private readonly ContexteMetier _Ctx;
-        private readonly LinkModuleStandIn _Shop = new LinkModuleStandIn();
-
-        public LinkApiTests()
-        {
-            TestSite.ResetDatabase();
-            _Ctx = TestSite.Context(_Log);
-        }
-
-        public void Dispose()
-        {
-            _Shop.Dispose();
-        }
-
-        private LinkApi Api()
-        {
-            return new LinkApi(_Ctx, TestSite.Configuration(_Shop.Url));
-        }
-
         private void SendAll()
         {
             var api = Api();
