@@ -159,7 +159,7 @@ namespace norroZo
         }
         public void SetPaysPrefixTelephoneInternational(string prefix)
         {
-            _Pays["phone_prefix"] = prefix.Trim();
+            _Pays["phone_prefix"] = prefix.TrimEnd();
         }
         #endregion
 
