@@ -1,3 +1,10 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+
 namespace LoadResources
 {
     /// <summary>
@@ -19,6 +26,45 @@ namespace LoadResources
             if (args == null || args.Length == 0)
                 return Translate(format);
             return string.Format(Translate(format), args);
+        }
+    
+        /// <summary>
+        /// The image scaled down, keeping its ratio, so that its largest side is at most maxSize;
+        /// a smaller image is kept as is.
+        /// </summary>
+        public static Image RetailImg(Image image, int maxSize)
+        {
+            int largest = Math.Max(image.Width, image.Height);
+            if (maxSize <= 0 || largest <= maxSize)
+                return new Bitmap(image);
+            var resized = new Bitmap(Math.Max(1, image.Width * maxSize / largest), Math.Max(1, image.Height * maxSize / largest));
+            using (var graphics = Graphics.FromImage(resized))
+            {
+                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                graphics.DrawImage(image, 0, 0, resized.Width, resized.Height);
+            }
+            return resized;
+        }
+
+        /// <summary>
+        /// The image encoded by the codec its nature calls for: PNG when it may hold transparency,
+        /// else JPEG of high quality.
+        /// </summary>
+        public static byte[] HiResSaveImg(Image image)
+        {
+            using (var output = new MemoryStream())
+            {
+                if (Image.IsAlphaPixelFormat(image.PixelFormat))
+                    image.Save(output, ImageFormat.Png);
+                else
+                {
+                    var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                    var quality = new EncoderParameters(1);
+                    quality.Param[0] = new EncoderParameter(Encoder.Quality, 92L);
+                    image.Save(output, jpeg, quality);
+                }
+                return output.ToArray();
+            }
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace RepCommon
@@ -18,6 +20,14 @@ namespace RepCommon
         {
             var list = values == null ? new List<string>() : values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)).ToList();
             return list.Count == 0 ? "NULL" : string.Join(",", list);
+        }
+
+        /// <summary>
+        /// The image whose encoded bytes a column holds in Base64 (photo.data).
+        /// </summary>
+        public static Image ImgFromSQL(string base64)
+        {
+            return Image.FromStream(new MemoryStream(Convert.FromBase64String(base64)));
         }
 
         /// <summary>

@@ -6,7 +6,9 @@ using NetworkLayer.Utilitaires;
 using RepCommon.Constantes;
 using RepGestionBase.Replication;
 using RepGestionSQL;
+using RepClient;
 using TemplateObjet;
+using TemplateObjet.ParamsControl;
 
 namespace RepGestionBase
 {
@@ -26,6 +28,11 @@ namespace RepGestionBase
         public ProgressTraitment ProgressTraitment { get; }
 
         public UnifiedTraitment Logs => ProgressTraitment.Logs;
+
+        /// <summary>
+        /// The settings of the user the job runs for.
+        /// </summary>
+        public IParamsValues UserParams { get; } = new ParamsValues();
 
         /// <summary>
         /// Calls onRow once per row, the reader standing on that row.
@@ -67,28 +74,145 @@ namespace RepGestionBase
         }
 
         /// <summary>
-        /// Applies the instruction to the database in one transaction. Spreading it to other sites
-        /// is not rebuilt here.
+        /// The first column of every row, as numbers.
         /// </summary>
-        public void SendToReplicateur(Instruction instruction, RepPriorities priority, JobTypes jobType)
+        public List<long> SqlQueryListInt64(string sql)
         {
+            var list = new List<long>();
+            SQLReader(sql, delegate (SQLReaderResult result)
+            {
+                list.Add(Convert.ToInt64(result.DataReader.GetValue(0), CultureInfo.InvariantCulture));
+            });
+            return list;
+        }
+
+        public NoReturns SendToReplicateur(Instruction instruction, RepPriorities priority, JobTypes jobType)
+        {
+            return SendToReplicateur(new Instructions() { instruction }, priority, jobType);
+        }
+
+        /// <summary>
+        /// Applies a job's instructions to the database, in one transaction (the business
+        /// object's one when it opened one), and gives back the job's number and generated keys.
+        /// An empty job is not sent. Spreading the changes to other sites is not rebuilt here.
+        /// </summary>
+        public NoReturns SendToReplicateur(Instructions instructions, RepPriorities priority, JobTypes jobType)
+        {
+            var returns = new NoReturns();
+            if (instructions.Count == 0)
+                return returns;
+            bool own = _Transaction == null;
+            if (own)
+                BeginTransaction();
+            try
+            {
+                returns.NoJob = Convert.ToInt64(Execute("SELECT nextval('rep_job_seq')", command => command.ExecuteScalar()));
+                foreach (var instruction in instructions)
+                {
+                    if (instruction.Erreur)
+                        Execute(null, command => { instruction.Apply(command, returns); return null; });
+                    else
+                    {
+                        // An error to ignore is rolled back alone, the rest of the job goes on.
+                        Execute("SAVEPOINT instruction", command => command.ExecuteNonQuery());
+                        try
+                        {
+                            Execute(null, command => { instruction.Apply(command, returns); return null; });
+                        }
+                        catch (Npgsql.PostgresException)
+                        {
+                            Execute("ROLLBACK TO SAVEPOINT instruction", command => command.ExecuteNonQuery());
+                        }
+                    }
+                }
+                if (own)
+                    EndTransaction(true);
+            }
+            catch
+            {
+                if (own)
+                    EndTransaction(false);
+                throw;
+            }
+            return returns;
+        }
+
+        private object Execute(string sql, Func<IDbCommand, object> run)
+        {
+            using (IDbCommand command = _Connection.CreateCommand())
+            {
+                command.Transaction = _Transaction;
+                if (sql != null)
+                    command.CommandText = sql;
+                return run(command);
+            }
+        }
+
+        private IDbConnection _Connection;
+        private IDbTransaction _Transaction;
+
+        /// <summary>
+        /// Opens the transaction in which the jobs sent until EndTransaction are applied.
+        /// </summary>
+        internal void BeginTransaction()
+        {
+            _Connection = Pool.GetConnection(ProgressTraitment);
+            _Transaction = _Connection.BeginTransaction();
+        }
+
+        internal void EndTransaction(bool commit)
+        {
+            try
+            {
+                if (commit)
+                    _Transaction.Commit();
+                else
+                    _Transaction.Rollback();
+            }
+            finally
+            {
+                _Transaction.Dispose();
+                Pool.Delock(_Connection);
+                _Transaction = null;
+                _Connection = null;
+            }
+        }
+
+        /// <summary>
+        /// The rows of a query whose values go as parameters (@p0, @p1...), each as its columns'
+        /// values (null for SQL NULL).
+        /// </summary>
+        internal List<Dictionary<string, object>> ReadRows(string sql, params object[] values)
+        {
+            var rows = new List<Dictionary<string, object>>();
             IDbConnection connection = Pool.GetConnection(ProgressTraitment);
             try
             {
-                using (IDbTransaction transaction = connection.BeginTransaction())
+                using (IDbCommand command = connection.CreateCommand())
                 {
-                    using (IDbCommand command = connection.CreateCommand())
+                    command.CommandText = sql;
+                    for (int i = 0; i < values.Length; i++)
                     {
-                        command.Transaction = transaction;
-                        instruction.Apply(command);
+                        IDbDataParameter parameter = command.CreateParameter();
+                        parameter.ParameterName = "p" + i;
+                        parameter.Value = values[i];
+                        command.Parameters.Add(parameter);
                     }
-                    transaction.Commit();
+                    using (IDataReader reader = command.ExecuteReader())
+                        while (reader.Read())
+                        {
+                            var row = new Dictionary<string, object>();
+                            for (int i = 0; i < reader.FieldCount; i++)
+                                row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                            rows.Add(row);
+                        }
                 }
             }
             finally
             {
                 Pool.Delock(connection);
             }
+            return rows;
         }
     }
 }

@@ -5,6 +5,7 @@ namespace RepCommon.Constantes
     /// </summary>
     public enum JobTypes
     {
+        Object = 0,
         _1_PriseDeCommande = 1
     }
 }

@@ -5,6 +5,8 @@ namespace RepCommon.Constantes
     /// </summary>
     public enum RepPriorities
     {
-        _2_UserRealTime = 2
+        Asap = 0,
+        _2_UserRealTime = 2,
+        LOW = 9
     }
 }

@@ -18,6 +18,14 @@ namespace TemplateObjet.API
         }
 
         /// <summary>
+        /// Doubles the quotes, for a text put between quotes in SQL.
+        /// </summary>
+        public static string SqlEscape(string s)
+        {
+            return s?.Replace("'", "''");
+        }
+
+        /// <summary>
         /// Syntax check of one e-mail address.
         /// </summary>
         public static bool IsMail(string s)
