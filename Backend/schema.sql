@@ -3,10 +3,10 @@
 
 -- The PrestaShop link (003): sites, catalogue, stores, stock, prices, sales and photos.
 CREATE TABLE si_site (no_si_site bigserial PRIMARY KEY, checkpoint text, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays text NOT NULL DEFAULT '', province text NOT NULL DEFAULT '', regextel1 text NOT NULL DEFAULT '', regextel2 text NOT NULL DEFAULT '', regexatel1 text NOT NULL DEFAULT '', regexafax text NOT NULL DEFAULT '', codeiso text NOT NULL DEFAULT 'fr-FR', iso_3166n1 integer NOT NULL DEFAULT 0, iso_3166a2 text NOT NULL DEFAULT '', iso_3166a3 text NOT NULL DEFAULT '', phone_prefix text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE magasin (no_magasin bigserial PRIMARY KEY, code_magasin smallint NOT NULL, nom text NOT NULL DEFAULT '', adresse1 text DEFAULT '', adresse2 text DEFAULT '', code_postal text DEFAULT '', ville text DEFAULT '', no_pays bigint REFERENCES pays, tel1 text DEFAULT '', tel2 text DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE photo (no_photo bigserial PRIMARY KEY, md5 text NOT NULL DEFAULT '', size integer NOT NULL DEFAULT 0, data text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE listesequencephoto (no_listesequencephoto bigserial PRIMARY KEY, no_sequencephoto bigint NOT NULL, no_photo bigint NOT NULL REFERENCES photo, index integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE photo (no_photo bigserial PRIMARY KEY, md5 text NOT NULL DEFAULT '', size integer NOT NULL DEFAULT 0, data text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, last_modified timestamp NOT NULL DEFAULT now(), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE listesequencephoto (no_listesequencephoto bigserial PRIMARY KEY, no_sequencephoto bigint NOT NULL, no_photo bigint REFERENCES photo, index integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE marque (no_marque bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE rayon (no_rayon bigserial PRIMARY KEY, libelle text NOT NULL DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE famille (no_famille bigserial PRIMARY KEY, no_rayon bigint NOT NULL REFERENCES rayon, libelle text NOT NULL DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
@@ -45,3 +45,12 @@ CREATE TABLE si_niveau4 (no_si_niveau4 bigserial PRIMARY KEY, no_niveau4 bigint 
 CREATE TABLE soldeentete (no_soldeentete bigserial PRIMARY KEY, code text NOT NULL DEFAULT '', internet boolean NOT NULL DEFAULT false, promotion boolean NOT NULL DEFAULT false, quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE soldemagasin (no_soldemagasin bigserial PRIMARY KEY, no_soldeentete bigint NOT NULL REFERENCES soldeentete, no_magasin bigint REFERENCES magasin, date1 date, date2 date, date3 date, date4 date, date5 date, date6 date, date_fin date NOT NULL, quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE soldeprix (no_soldeprix bigserial PRIMARY KEY, no_soldemagasin bigint NOT NULL REFERENCES soldemagasin, no_article bigint NOT NULL REFERENCES article, pvs1 numeric(12,2), pvs2 numeric(12,2), pvs3 numeric(12,2), pvs4 numeric(12,2), pvs5 numeric(12,2), pvs6 numeric(12,2), p1 numeric(6,4), p2 numeric(6,4), p3 numeric(6,4), p4 numeric(6,4), p5 numeric(6,4), p6 numeric(6,4), quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Business objects of 001: slideshows, companies, message attachments; the replicator's records.
+CREATE TABLE sequencephoto (no_sequencephoto bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE societe (no_societe bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', no_pays bigint REFERENCES pays, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE piece_jointe (no_piece_jointe bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint NOT NULL, no_piece_jointe bigint NOT NULL REFERENCES piece_jointe, nom text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
+-- Each job sent to the replicator takes a number; the revisions it asks for other sites are recorded, not sent.
+CREATE SEQUENCE rep_job_seq;
+CREATE TABLE rep_revision (no_rep_revision bigserial PRIMARY KEY, no_job bigint NOT NULL, champ text NOT NULL, valeur bigint NOT NULL, t_creation timestamp NOT NULL DEFAULT now());
