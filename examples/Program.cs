@@ -27,10 +27,12 @@ namespace Examples
             {
                 switch (args.FirstOrDefault())
                 {
+                    case "001":
+                        return Example001.Run(ctx, args.Skip(1).ToArray());
                     case "003":
                         return Example003.Run(ctx, args.Skip(1).ToArray());
                     default:
-                        Console.Error.WriteLine("usage: Examples.exe 003 ...");
+                        Console.Error.WriteLine("usage: Examples.exe 001|003 ...");
                         return 2;
                 }
             }

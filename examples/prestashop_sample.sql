@@ -44,3 +44,9 @@ INSERT INTO si_marque (no_marque, no_si_site, libelle, description) VALUES (1, 1
 INSERT INTO soldeentete (no_soldeentete, code, internet, promotion) VALUES (1, '', true, true);
 INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin) VALUES (1, 1, 10, CURRENT_DATE - 2, CURRENT_DATE + 3, CURRENT_DATE + 10);
 INSERT INTO soldeprix (no_soldeprix, no_soldemagasin, no_article, p1, p2) VALUES (1, 1, 1000, 0.2, 0.3);
+-- The keys above were given by hand: each sequence moves past them.
+DO $$ DECLARE r record; BEGIN
+  FOR r IN SELECT table_name, column_name FROM information_schema.columns WHERE table_schema = 'public' AND column_default LIKE 'nextval%' LOOP
+    EXECUTE format('SELECT setval(pg_get_serial_sequence(%L, %L), COALESCE((SELECT MAX(%I) FROM %I), 0) + 1, false)', r.table_name, r.column_name, r.column_name, r.table_name);
+  END LOOP;
+END $$;
