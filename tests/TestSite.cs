@@ -35,10 +35,25 @@ namespace Backend.Tests
             return dir.FullName;
         }
 
-        public static void ResetDatabase()
+        /// <summary>
+        /// Empties every table, then loads the example's sample file, if one is named.
+        /// </summary>
+        public static void ResetDatabase(string sample = "prestashop_sample.sql")
         {
-            Sql(@"DO $$ BEGIN EXECUTE (SELECT 'TRUNCATE ' || string_agg(tablename, ', ') || ' CASCADE' FROM pg_tables WHERE schemaname = 'public'); END $$;");
-            Sql(File.ReadAllText(Path.Combine(Root, "examples", "prestashop_sample.sql")));
+            Sql(@"DO $$ BEGIN EXECUTE (SELECT 'TRUNCATE ' || string_agg(tablename, ', ') || ' RESTART IDENTITY CASCADE' FROM pg_tables WHERE schemaname = 'public'); END $$;");
+            if (sample != null)
+                Sql(File.ReadAllText(Path.Combine(Root, "examples", sample)));
+        }
+
+        public static long Scalar(string sql, params object[] values)
+        {
+            using (var connection = (NpgsqlConnection)SQLPool.FromEnvironment().GetConnection(null))
+            using (var command = new NpgsqlCommand(sql, connection))
+            {
+                for (int i = 0; i < values.Length; i++)
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                return Convert.ToInt64(command.ExecuteScalar());
+            }
         }
 
         public static void Sql(string sql, params object[] values)
