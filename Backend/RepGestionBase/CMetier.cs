@@ -142,8 +142,6 @@ namespace RepGestionBase
                 {
                     if (open)
                         ctx.EndTransaction(false);
-                    foreach (var root in _Roots)
-                        root.ForgetMagic();
                     throw;
                 }
                 foreach (var root in _Roots)

@@ -309,17 +309,6 @@ namespace RepMetier
         }
 
         /// <summary>
-        /// After a failed save, the keys new rows were given are void.
-        /// </summary>
-        internal void ForgetMagic()
-        {
-            if (Creation)
-                MagicNumber.No = null;
-            foreach (var row in OneToOne.Concat(Lists.SelectMany(l => l.Rows)))
-                row.ForgetMagic();
-        }
-
-        /// <summary>
         /// Fills the row from its database values, then loads its 1:1 children and its lists.
         /// </summary>
         internal void Fill(ContexteMetier ctx, Dictionary<string, object> values, ChampWhere[] wheres, ContexteDeLecture lecture)
