@@ -10,7 +10,6 @@ using System.Xml.Serialization;
 using System.Web;
 using LoadResources;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
-using logger = NetworkLayer.Utilitaires.UnifiedTraitment;
 using NetworkLayer.Comm;
 using NetworkLayer.Utilitaires;
 using RepCommon;
