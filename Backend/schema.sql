@@ -4,7 +4,7 @@
 -- The PrestaShop link (003): sites, catalogue, stores, stock, prices, sales and photos.
 CREATE TABLE si_site (no_si_site bigserial PRIMARY KEY, checkpoint text, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays text NOT NULL DEFAULT '', province text NOT NULL DEFAULT '', regextel1 text NOT NULL DEFAULT '', regextel2 text NOT NULL DEFAULT '', regexatel1 text NOT NULL DEFAULT '', regexafax text NOT NULL DEFAULT '', codeiso text NOT NULL DEFAULT 'fr-FR', iso_3166n1 integer NOT NULL DEFAULT 0, iso_3166a2 text NOT NULL DEFAULT '', iso_3166a3 text NOT NULL DEFAULT '', phone_prefix text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE magasin (no_magasin bigserial PRIMARY KEY, code_magasin smallint NOT NULL, nom text NOT NULL DEFAULT '', adresse1 text DEFAULT '', adresse2 text DEFAULT '', code_postal text DEFAULT '', ville text DEFAULT '', no_pays bigint REFERENCES pays, tel1 text DEFAULT '', tel2 text DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE magasin (no_magasin bigserial PRIMARY KEY, code_magasin smallint NOT NULL, nom text NOT NULL DEFAULT '', mail1 text NOT NULL DEFAULT '', adresse1 text DEFAULT '', adresse2 text DEFAULT '', code_postal text DEFAULT '', ville text DEFAULT '', no_pays bigint REFERENCES pays, tel1 text DEFAULT '', tel2 text DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE photo (no_photo bigserial PRIMARY KEY, md5 text NOT NULL DEFAULT '', size integer NOT NULL DEFAULT 0, data text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, last_modified timestamp NOT NULL DEFAULT now(), t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE listesequencephoto (no_listesequencephoto bigserial PRIMARY KEY, no_sequencephoto bigint NOT NULL, no_photo bigint REFERENCES photo, index integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE marque (no_marque bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', quarantaine smallint NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
@@ -49,8 +49,15 @@ CREATE TABLE soldeprix (no_soldeprix bigserial PRIMARY KEY, no_soldemagasin bigi
 -- Business objects of 001: slideshows, companies, message attachments; the replicator's records.
 CREATE TABLE sequencephoto (no_sequencephoto bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
 CREATE TABLE societe (no_societe bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', no_pays bigint REFERENCES pays, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE piece_jointe (no_piece_jointe bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint NOT NULL, no_piece_jointe bigint NOT NULL REFERENCES piece_jointe, nom text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE piece_jointe (no_piece_jointe bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', data bytea, t_lastmodif timestamp NOT NULL DEFAULT now());
+-- Profiles (users) and their internal messages: one imessage per message, delivered to the
+-- mailboxes of imessage_profil, or kept as its sender's sent copy (envoye).
+CREATE TABLE profil (no_profil bigserial PRIMARY KEY, utilisateur text NOT NULL DEFAULT '', email text NOT NULL DEFAULT '', alertes boolean NOT NULL DEFAULT false, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE imessage (no_imessage bigserial PRIMARY KEY, expediteur text NOT NULL DEFAULT '', sujet text NOT NULL DEFAULT '', corps text NOT NULL DEFAULT '', destinataires text NOT NULL DEFAULT '', envoye boolean NOT NULL DEFAULT false, lu boolean NOT NULL DEFAULT false, t_creation timestamp NOT NULL DEFAULT now());
+CREATE TABLE imessage_profil (no_imessage_profil bigserial PRIMARY KEY, no_imessage bigint NOT NULL REFERENCES imessage, no_profil bigint NOT NULL REFERENCES profil, lu boolean NOT NULL DEFAULT false);
+CREATE TABLE piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY KEY, no_imessage bigint NOT NULL REFERENCES imessage, no_piece_jointe bigint NOT NULL REFERENCES piece_jointe, nom text NOT NULL DEFAULT '', t_lastmodif timestamp NOT NULL DEFAULT now());
 -- Each job sent to the replicator takes a number; the revisions it asks for other sites are recorded, not sent.
 CREATE SEQUENCE rep_job_seq;
 CREATE TABLE rep_revision (no_rep_revision bigserial PRIMARY KEY, no_job bigint NOT NULL, champ text NOT NULL, valeur bigint NOT NULL, t_creation timestamp NOT NULL DEFAULT now());
+-- The service's queue: each work as XML, with the time (UTC) it may run from; enqueued once the service took it in.
+CREATE TABLE rep_queued_work (no_rep_queued_work bigserial PRIMARY KEY, type text NOT NULL DEFAULT '', xml text NOT NULL, due timestamp NOT NULL, enqueued boolean NOT NULL DEFAULT false, t_creation timestamp NOT NULL DEFAULT now());

@@ -29,6 +29,23 @@ namespace LoadResources
         }
     
         /// <summary>
+        /// The version of the program.
+        /// </summary>
+        public static Version ProductVersion => typeof(LoadPack).Assembly.GetName().Version;
+
+        /// <summary>
+        /// A duration as people read it, in its largest whole unit: "10 minutes", "1 jour".
+        /// </summary>
+        public static string FormatDuration(TimeSpan duration)
+        {
+            if (duration.TotalDays >= 1 && duration.TotalDays == Math.Floor(duration.TotalDays))
+                return StringFormat(duration.TotalDays > 1 ? "{0} jours" : "{0} jour", (int)duration.TotalDays);
+            if (duration.TotalHours >= 1 && duration.TotalHours == Math.Floor(duration.TotalHours))
+                return StringFormat(duration.TotalHours > 1 ? "{0} heures" : "{0} heure", (int)duration.TotalHours);
+            return StringFormat((int)duration.TotalMinutes > 1 ? "{0} minutes" : "{0} minute", (int)duration.TotalMinutes);
+        }
+
+        /// <summary>
         /// The image scaled down, keeping its ratio, so that its largest side is at most maxSize;
         /// a smaller image is kept as is.
         /// </summary>

@@ -1,3 +1,4 @@
+using IOLicence;
 using TemplateObjet.ParamsControl;
 
 namespace RepClient
@@ -8,5 +9,11 @@ namespace RepClient
     public class ParamsValues : IParamsValues
     {
         public LocalComportement LocalComportement { get; } = new LocalComportement();
+
+        public string No_Profil { get; set; } = "";
+
+        public string Username { get; set; } = "";
+
+        public Licence Licence { get; } = new Licence();
     }
 }

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.IO;
 using NetworkLayer.Utilitaires;
 using RepCommon.Constantes;
 using RepGestionBase.Replication;
 using RepGestionSQL;
 using RepClient;
+using RepCommon;
 using TemplateObjet;
-using TemplateObjet.ParamsControl;
 
 namespace RepGestionBase
 {
@@ -17,13 +18,24 @@ namespace RepGestionBase
     /// </summary>
     public class ContexteMetier
     {
-        public ContexteMetier(SQLPool pool, ProgressTraitment progressTraitment)
+        public ContexteMetier(RepConfig config, ProgressTraitment progressTraitment)
         {
-            Pool = pool;
+            Config = config;
+            Pool = config.CreatePool();
             ProgressTraitment = progressTraitment;
         }
 
+        /// <summary>
+        /// The settings of the service the job works with.
+        /// </summary>
+        public RepConfig Config { get; }
+
         public SQLPool Pool { get; }
+
+        /// <summary>
+        /// The store the job works for.
+        /// </summary>
+        public long RepNoMagasin => Config.NoMagasin;
 
         public ProgressTraitment ProgressTraitment { get; }
 
@@ -32,7 +44,7 @@ namespace RepGestionBase
         /// <summary>
         /// The settings of the user the job runs for.
         /// </summary>
-        public IParamsValues UserParams { get; } = new ParamsValues();
+        public ParamsValues UserParams { get; } = new ParamsValues();
 
         /// <summary>
         /// Calls onRow once per row, the reader standing on that row.
@@ -50,7 +62,7 @@ namespace RepGestionBase
         /// Calls onResult once with the reader before its first row; the reader is closed after,
         /// even with rows left unread.
         /// </summary>
-        public void SQLReader(string sql, SQLDirectReader.DatasTraitmentHandler onResult)
+        public void SQLReader(string sql, SQLDirectReader.DataTraitmentEventHandler onResult)
         {
             var query = new SQLDirectReader(Pool, sql);
             query.DatasTraitment += onResult;
@@ -71,6 +83,33 @@ namespace RepGestionBase
                 map[key] = value is DBNull ? default(V) : (V)Convert.ChangeType(value, typeof(V), CultureInfo.InvariantCulture);
             });
             return map;
+        }
+
+        /// <summary>
+        /// Copies a file into the service's zone folder, under the given relative name.
+        /// </summary>
+        public void SendFilesToReplicateur(string localPath, string remoteRelativeName)
+        {
+            var target = Path.Combine(Config.ZonePath, remoteRelativeName);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(localPath, target, true);
+        }
+
+        /// <summary>
+        /// Gives a work to the service, to run as soon as it can.
+        /// </summary>
+        public void EnqueueWork(RepQueuedWork work)
+        {
+            EnqueueWork(work, DateTime.UtcNow);
+        }
+
+        /// <summary>
+        /// Gives a work to the service, not to run before the given time (UTC). The service takes
+        /// it in (OnEnqueue) at its next round.
+        /// </summary>
+        public void EnqueueWork(RepQueuedWork work, DateTime notBeforeUtc)
+        {
+            ExecuteNonQuery("INSERT INTO rep_queued_work (type, xml, due) VALUES (@p0, @p1, @p2)", work.ProcessType, work.ToXml(), notBeforeUtc);
         }
 
         /// <summary>
@@ -179,6 +218,37 @@ namespace RepGestionBase
         }
 
         /// <summary>
+        /// Runs a statement whose values go as parameters (@p0, @p1...).
+        /// </summary>
+        internal int ExecuteNonQuery(string sql, params object[] values)
+        {
+            IDbConnection connection = Pool.GetConnection(ProgressTraitment);
+            try
+            {
+                using (IDbCommand command = Command(connection, sql, values))
+                    return command.ExecuteNonQuery();
+            }
+            finally
+            {
+                Pool.Delock(connection);
+            }
+        }
+
+        private static IDbCommand Command(IDbConnection connection, string sql, object[] values)
+        {
+            IDbCommand command = connection.CreateCommand();
+            command.CommandText = sql;
+            for (int i = 0; i < values.Length; i++)
+            {
+                IDbDataParameter parameter = command.CreateParameter();
+                parameter.ParameterName = "p" + i;
+                parameter.Value = values[i];
+                command.Parameters.Add(parameter);
+            }
+            return command;
+        }
+
+        /// <summary>
         /// The rows of a query whose values go as parameters (@p0, @p1...), each as its columns'
         /// values (null for SQL NULL).
         /// </summary>
@@ -188,16 +258,8 @@ namespace RepGestionBase
             IDbConnection connection = Pool.GetConnection(ProgressTraitment);
             try
             {
-                using (IDbCommand command = connection.CreateCommand())
+                using (IDbCommand command = Command(connection, sql, values))
                 {
-                    command.CommandText = sql;
-                    for (int i = 0; i < values.Length; i++)
-                    {
-                        IDbDataParameter parameter = command.CreateParameter();
-                        parameter.ParameterName = "p" + i;
-                        parameter.Value = values[i];
-                        command.Parameters.Add(parameter);
-                    }
                     using (IDataReader reader = command.ExecuteReader())
                         while (reader.Read())
                         {

@@ -4,17 +4,18 @@ using TemplateObjet;
 namespace RepGestionSQL
 {
     /// <summary>
-    /// A query run on a pooled connection: Execute hands the open reader once to each
-    /// DatasTraitment handler, which reads the rows itself, then closes the reader and gives the
-    /// connection back.
+    /// A query run on a given connection, or on one borrowed from a pool: Execute hands the open
+    /// reader once to each DatasTraitment handler, which reads the rows itself, then closes the
+    /// reader and gives a borrowed connection back.
     /// </summary>
     public class SQLDirectReader
     {
-        public delegate void DatasTraitmentHandler(SQLDirectReader reader, SQLReaderResult result);
+        public delegate void DataTraitmentEventHandler(SQLDirectReader reader, SQLReaderResult result);
 
-        public event DatasTraitmentHandler DatasTraitment;
+        public event DataTraitmentEventHandler DatasTraitment;
 
         private readonly SQLPool _Pool;
+        private readonly IDbConnection _Connection;
         private readonly string _Sql;
 
         public SQLDirectReader(SQLPool pool, string sql)
@@ -23,9 +24,21 @@ namespace RepGestionSQL
             _Sql = sql;
         }
 
+        public SQLDirectReader(IDbConnection connection, string sql)
+        {
+            _Connection = connection;
+            _Sql = sql;
+        }
+
+        public SQLDirectReader OnData(DataTraitmentEventHandler handler)
+        {
+            DatasTraitment += handler;
+            return this;
+        }
+
         public void Execute(ProgressTraitment traitment)
         {
-            IDbConnection connection = _Pool.GetConnection(traitment);
+            IDbConnection connection = _Connection ?? _Pool.GetConnection(traitment);
             try
             {
                 using (IDbCommand command = connection.CreateCommand())
@@ -37,7 +50,8 @@ namespace RepGestionSQL
             }
             finally
             {
-                _Pool.Delock(connection);
+                if (_Connection == null)
+                    _Pool.Delock(connection);
             }
         }
     }

@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using Npgsql;
 using TemplateObjet;
@@ -16,23 +15,6 @@ namespace RepGestionSQL
         public SQLPool(string connectionString)
         {
             _ConnectionString = connectionString;
-        }
-
-        /// <summary>
-        /// The database named by PGHOST, PGPORT, PGDATABASE, PGUSER and PGPASSWORD, each with the
-        /// default of the README (127.0.0.1, 5432, backend, backend, backend).
-        /// </summary>
-        public static SQLPool FromEnvironment()
-        {
-            var builder = new NpgsqlConnectionStringBuilder
-            {
-                Host = Environment.GetEnvironmentVariable("PGHOST") ?? "127.0.0.1",
-                Port = int.Parse(Environment.GetEnvironmentVariable("PGPORT") ?? "5432"),
-                Database = Environment.GetEnvironmentVariable("PGDATABASE") ?? "backend",
-                Username = Environment.GetEnvironmentVariable("PGUSER") ?? "backend",
-                Password = Environment.GetEnvironmentVariable("PGPASSWORD") ?? "backend"
-            };
-            return new SQLPool(builder.ConnectionString);
         }
 
         public IDbConnection GetConnection(ProgressTraitment traitment)

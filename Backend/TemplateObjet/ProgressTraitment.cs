@@ -1,5 +1,6 @@
 using System.Threading;
 using NetworkLayer.Utilitaires;
+using TemplateObjet.Meth.Standard;
 
 namespace TemplateObjet
 {

@@ -5,17 +5,17 @@ using System.IO;
 namespace logger
 {
     /// <summary>
-    /// A log stream: dated lines written to a text output. Debug lines are written only in debug
+    /// A log stream: dated lines written to its text outputs. Debug lines are written only in debug
     /// mode.
     /// </summary>
     public class ULog
     {
-        private readonly TextWriter _Output;
+        private readonly TextWriter[] _Outputs;
         private readonly object _Lock = new object();
 
-        public ULog(TextWriter output)
+        public ULog(params TextWriter[] outputs)
         {
-            _Output = output;
+            _Outputs = outputs;
         }
 
         public bool DebugMode { get; set; }
@@ -30,8 +30,11 @@ namespace logger
         {
             lock (_Lock)
             {
-                _Output.WriteLine("{0} {1,-7} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), level, text);
-                _Output.Flush();
+                foreach (var output in _Outputs)
+                {
+                    output.WriteLine("{0} {1,-7} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), level, text);
+                    output.Flush();
+                }
             }
         }
     }

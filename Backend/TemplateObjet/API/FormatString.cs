@@ -26,6 +26,20 @@ namespace TemplateObjet.API
         }
 
         /// <summary>
+        /// A first name as it is written: "jean-marie" gives "Jean-Marie".
+        /// </summary>
+        public static string StylePrenom(string prenom)
+        {
+            if (prenom == null)
+                return null;
+            var chars = prenom.Trim().ToLower().ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+                if (i == 0 || chars[i - 1] == ' ' || chars[i - 1] == '-')
+                    chars[i] = char.ToUpper(chars[i]);
+            return new string(chars);
+        }
+
+        /// <summary>
         /// Syntax check of one e-mail address.
         /// </summary>
         public static bool IsMail(string s)

@@ -1,7 +1,7 @@
 using System;
 using LoadResources;
 
-namespace TemplateObjet
+namespace TemplateObjet.Meth.Standard
 {
     /// <summary>
     /// Thrown by ProgressTraitment.CancelCheck once the job was cancelled.

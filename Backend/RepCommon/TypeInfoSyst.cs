@@ -1,0 +1,10 @@
+namespace RepCommon
+{
+    /// <summary>
+    /// Kind of system information a profile may subscribe to.
+    /// </summary>
+    public enum TypeInfoSyst
+    {
+        SystemAlerts
+    }
+}

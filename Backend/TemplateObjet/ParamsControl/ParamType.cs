@@ -1,0 +1,10 @@
+namespace TemplateObjet.ParamsControl
+{
+    /// <summary>
+    /// How a setting is entered.
+    /// </summary>
+    public enum ParamType
+    {
+        BooleanChoice
+    }
+}
