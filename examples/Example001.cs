@@ -1,15 +1,18 @@
 using System;
+using System.IO;
 using System.Linq;
+using norroZo.IMail;
 using norroZo;
 using norroZo.Utilitaire;
 using Npgsql;
 using RepGestionBase;
-using RepGestionSQL;
+using RepGestionBase.Utilitaire.IMessage;
 
 namespace Examples
 {
     /// <summary>
-    /// The business objects of 001: countries and their phone rules, photo slideshows.
+    /// The business objects of 001: countries and their phone rules, photo slideshows; a
+    /// message to recipients of every kind, given to the service.
     /// </summary>
     public static class Example001
     {
@@ -21,7 +24,8 @@ namespace Examples
   diaporama-creer <fichier-image>...
   diaporama <no>
   diaporama-deplacer <no> <no_photo> <position>
-  diaporama-supprimer <no> <no_photo>";
+  diaporama-supprimer <no> <no_photo>
+  message <no_profil expéditeur> <sujet> <texte court> <corps html> [--zip] [pj=<fichier>]... <destinataire>...";
 
         public static int Run(ContexteMetier ctx, string[] args)
         {
@@ -88,6 +92,21 @@ namespace Examples
                     reduit.Save(ctx);
                     Print(MetierSequencePhoto.LoadFromSequencePhoto(ctx, args[1]));
                     return 0;
+                case "message" when args.Length >= 6:
+                    ctx.UserParams.No_Profil = args[1];
+                    ctx.UserParams.Username = Convert.ToString(Scalar(ctx, "SELECT utilisateur FROM profil WHERE no_profil = @p", long.Parse(args[1])));
+                    var message = new UMessage() { Subject = args[2], SmallBody = args[3], BigBody = args[4] };
+                    var zip = args.Contains("--zip") ? UMessageAttachmentZipMethod.Zip : UMessageAttachmentZipMethod.No_zip;
+                    foreach (var argument in args.Skip(5).Where(a => a != "--zip"))
+                    {
+                        if (argument.StartsWith("pj="))
+                            message.AddAttachment(UMessageAttachment.CreateFromFile(argument.Substring(3), Path.GetFileName(argument.Substring(3)), null, false), "", zip);
+                        else
+                            message.AddRecipient(argument);
+                    }
+                    message.Send(ctx);
+                    Console.WriteLine("message '{0}' remis au service pour {1} destinataires", message.Subject, message.Recipients.Length);
+                    return 0;
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
@@ -101,17 +120,17 @@ namespace Examples
                 Console.WriteLine("pays introuvable");
                 return;
             }
-            Console.WriteLine("pays n°{0} '{1}' : ISO {2} / {3} / {4}, préfixe '{5}', mobile '{6}'", NoPays(ctx, pays.GetPaysCodeISO3166a2()), pays.GetPaysPays(),
+            Console.WriteLine("pays n°{0} '{1}' : ISO {2} / {3} / {4}, préfixe '{5}', mobile '{6}'", Scalar(ctx, "SELECT no_pays FROM pays WHERE iso_3166a2 = @p", pays.GetPaysCodeISO3166a2().ToLower()), pays.GetPaysPays(),
                 pays.GetPaysCodeISO3166n1(), pays.GetPaysCodeISO3166a2(), pays.GetPaysCodeISO3166a3(), pays.GetPaysPrefixTelephoneInternational(), pays.GetPaysRegexTel1());
         }
 
-        private static long NoPays(ContexteMetier ctx, string alpha2)
+        private static object Scalar(ContexteMetier ctx, string sql, object value)
         {
             using (var connection = (NpgsqlConnection)ctx.Pool.GetConnection(ctx.ProgressTraitment))
-            using (var command = new NpgsqlCommand("SELECT no_pays FROM pays WHERE iso_3166a2 = @a2", connection))
+            using (var command = new NpgsqlCommand(sql, connection))
             {
-                command.Parameters.AddWithValue("a2", alpha2.ToLower());
-                return (long)command.ExecuteScalar();
+                command.Parameters.AddWithValue("p", value);
+                return command.ExecuteScalar();
             }
         }
 

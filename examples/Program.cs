@@ -1,16 +1,18 @@
 using System;
+using System.IO;
 using System.Linq;
 using logger;
 using NetworkLayer.Utilitaires;
+using PlugIns;
 using RepGestionBase;
-using RepGestionSQL;
 using TemplateObjet;
 
 namespace Examples
 {
     /// <summary>
-    /// Examples.exe &lt;part&gt; ...: runs the example of one part on the database of the
-    /// environment (PGHOST, PGPORT, PGDATABASE, PGUSER, PGPASSWORD).
+    /// Examples.exe &lt;part&gt; ...: runs the example of one part with the service's settings
+    /// (BACKEND_SETTINGS, else Backend/backend.xml; without them, the database of PGHOST, PGPORT,
+    /// PGDATABASE, PGUSER and PGPASSWORD).
     /// </summary>
     public static class Program
     {
@@ -22,7 +24,10 @@ namespace Examples
                 e.Cancel = true;
                 progress.Cancel();
             };
-            var ctx = new ContexteMetier(SQLPool.FromEnvironment(), progress);
+            // As any program of the back end, it starts the plugins first (channels of messages...).
+            PluginManager.DefaultManager.LoadPlugins(typeof(ContexteMetier).Assembly);
+            var settings = Environment.GetEnvironmentVariable("BACKEND_SETTINGS") ?? "Backend/backend.xml";
+            var ctx = new ContexteMetier(File.Exists(settings) ? RepConfig.Load(settings) : new RepConfig(), progress);
             try
             {
                 switch (args.FirstOrDefault())
