@@ -47,7 +47,7 @@ namespace Backend.Tests
 
         public static long Scalar(string sql, params object[] values)
         {
-            using (var connection = (NpgsqlConnection)SQLPool.FromEnvironment().GetConnection(null))
+            using (var connection = (NpgsqlConnection)new RepConfig().CreatePool().GetConnection(null))
             using (var command = new NpgsqlCommand(sql, connection))
             {
                 for (int i = 0; i < values.Length; i++)
@@ -58,7 +58,7 @@ namespace Backend.Tests
 
         public static void Sql(string sql, params object[] values)
         {
-            using (var connection = (NpgsqlConnection)SQLPool.FromEnvironment().GetConnection(null))
+            using (var connection = (NpgsqlConnection)new RepConfig().CreatePool().GetConnection(null))
             using (var command = new NpgsqlCommand(sql, connection))
             {
                 for (int i = 0; i < values.Length; i++)
@@ -69,7 +69,7 @@ namespace Backend.Tests
 
         public static ContexteMetier Context(StringWriter log)
         {
-            return new ContexteMetier(SQLPool.FromEnvironment(), new ProgressTraitment(new UnifiedTraitment(new ULog(log))));
+            return new ContexteMetier(new RepConfig(), new ProgressTraitment(new UnifiedTraitment(new ULog(log))));
         }
 
         /// <summary>
