@@ -8,8 +8,9 @@ namespace Backend
 {
     /// <summary>
     /// Backend.exe [settings]: the back-end service. It reads its settings (backend.xml beside the
-    /// program by default), starts the program's plugins, then runs the works of its queue when
-    /// they are due, until Ctrl+C. It logs to the console and to backend.log in its zone folder.
+    /// program by default), starts the program's plugins, then runs the works of its queue and
+    /// its scheduled tasks when they are due, and answers queries on its port, until Ctrl+C. It
+    /// logs to the console and to backend.log in its zone folder.
     /// </summary>
     public static class Program
     {
@@ -21,6 +22,9 @@ namespace Backend
             {
                 var daemon = new ReplicationDaemon(config, new ULog(Console.Out, file));
                 PluginManager.DefaultManager.LoadPlugins(typeof(Program).Assembly);
+                new CronScheduler(daemon);
+                if (config.QueryPort > 0)
+                    daemon.Listen();
                 foreach (var plugin in PluginManager.DefaultManager.Plugins)
                     daemon.Logs.Info("module {0} démarré", plugin.Name);
                 Console.CancelKeyPress += (sender, e) =>

@@ -59,5 +59,7 @@ CREATE TABLE piece_jointe_imessage (no_piece_jointe_imessage bigserial PRIMARY K
 -- Each job sent to the replicator takes a number; the revisions it asks for other sites are recorded, not sent.
 CREATE SEQUENCE rep_job_seq;
 CREATE TABLE rep_revision (no_rep_revision bigserial PRIMARY KEY, no_job bigint NOT NULL, champ text NOT NULL, valeur bigint NOT NULL, t_creation timestamp NOT NULL DEFAULT now());
--- The service's queue: each work as XML, with the time (UTC) it may run from; enqueued once the service took it in.
-CREATE TABLE rep_queued_work (no_rep_queued_work bigserial PRIMARY KEY, type text NOT NULL DEFAULT '', xml text NOT NULL, due timestamp NOT NULL, enqueued boolean NOT NULL DEFAULT false, t_creation timestamp NOT NULL DEFAULT now());
+-- The service's queue: each work as XML, with the time (UTC) it may run from; enqueued once the service took it in; failed when its run failed.
+CREATE TABLE rep_queued_work (no_rep_queued_work bigserial PRIMARY KEY, type text NOT NULL DEFAULT '', xml text NOT NULL, due timestamp NOT NULL, enqueued boolean NOT NULL DEFAULT false, failed boolean NOT NULL DEFAULT false, t_creation timestamp NOT NULL DEFAULT now());
+-- Scheduled tasks: schedule fields as cron-like texts, options as flags, run dates as yyyy-MM-dd HH:mm:ss texts.
+CREATE TABLE crontab (no_crontab bigserial PRIMARY KEY, no_profil bigint, no_rep_replicateur bigint, libelle text NOT NULL DEFAULT '', operation text NOT NULL DEFAULT '', args text NOT NULL DEFAULT '', options integer NOT NULL DEFAULT 0, minutes text NOT NULL DEFAULT '*', heures text NOT NULL DEFAULT '*', jom text NOT NULL DEFAULT '*', mois text NOT NULL DEFAULT '*', annee text NOT NULL DEFAULT '*', jos text NOT NULL DEFAULT '*', send_report_to text NOT NULL DEFAULT '', lastexecution text, lastexecution_we text, nextexecution text, quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());

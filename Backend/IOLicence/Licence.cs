@@ -9,5 +9,13 @@ namespace IOLicence
         public string LicenceID { get; } = "";
 
         public string Name { get; } = "";
+
+        /// <summary>
+        /// Whether the licence covers the module; without a licence, none is.
+        /// </summary>
+        public bool Allows(string module)
+        {
+            return false;
+        }
     }
 }

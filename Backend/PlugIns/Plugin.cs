@@ -25,6 +25,8 @@ namespace PlugIns
         {
         }
 
+        internal PluginEntry[] Entries => GetEntries();
+
         internal void Initialize()
         {
             OnInitialization();

@@ -23,6 +23,17 @@ namespace PlugIns
         public ParamsSet Params { get; } = new ParamsSet();
 
         /// <summary>
+        /// The scheduled task of the entry "plugin name|task type name", or null.
+        /// </summary>
+        public PluginCronTache SearchCronTaskByEntryName(string entry)
+        {
+            var parts = entry.Split('|');
+            if (parts.Length != 2)
+                return null;
+            return _Plugins.Where(p => p.Name == parts[0]).SelectMany(p => p.Entries).OfType<PluginCronTache>().FirstOrDefault(e => e.CallEntry.FullName == parts[1]);
+        }
+
+        /// <summary>
         /// Starts each concrete Plugin of the assemblies not started yet.
         /// </summary>
         public void LoadPlugins(params Assembly[] assemblies)

@@ -23,6 +23,32 @@ namespace RepCommon
         }
 
         /// <summary>
+        /// The values of an IN list as quoted texts, without the parentheses; NULL when there is
+        /// none.
+        /// </summary>
+        public static string GenerationINCote(string[] values)
+        {
+            return values == null || values.Length == 0 ? "NULL" : string.Join(",", values.Select(v => "'" + v.Replace("'", "''") + "'"));
+        }
+
+        /// <summary>
+        /// A date and time as kept in the text columns of the tasks: yyyy-MM-dd HH:mm:ss, which
+        /// reads the same in capitals.
+        /// </summary>
+        public static string FormatSQLUDateTime(DateTime date)
+        {
+            return date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The date of FormatSQLUDateTime; DateTime.MinValue for none.
+        /// </summary>
+        public static DateTime FromSQLUDateTime(string text)
+        {
+            return string.IsNullOrEmpty(text) ? DateTime.MinValue : DateTime.ParseExact(text, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
         /// The image whose encoded bytes a column holds in Base64 (photo.data).
         /// </summary>
         public static Image ImgFromSQL(string base64)

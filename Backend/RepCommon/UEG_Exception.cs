@@ -13,6 +13,12 @@ namespace RepCommon
             Code = code;
         }
 
+        public UEG_Exception(UPCError code)
+            : base(LoadResources.LoadPack.Translate(code == UPCError.CronTabNotAllowed ? "L'exécution de cette tâche n'est pas permise par la licence ou les droits" : "Données de réplication incohérentes"))
+        {
+            Code = (int)code;
+        }
+
         public int Code { get; }
     }
 }

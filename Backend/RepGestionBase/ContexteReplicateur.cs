@@ -1,4 +1,6 @@
+using System;
 using System.Data;
+using logger;
 using TemplateObjet;
 
 namespace RepGestionBase
@@ -20,5 +22,16 @@ namespace RepGestionBase
         public ReplicationDaemon Daemon => RepEnvironment.Daemon;
 
         public IDbConnection SqlConnection { get; protected set; }
+
+        public RepRights Rights { get; } = new RepRights();
+
+        /// <summary>
+        /// The context's lines go to the log too, or to it alone when exclusive, until the result
+        /// is disposed.
+        /// </summary>
+        public IDisposable UseLog(ULog log, bool exclusive)
+        {
+            return Logs.Use(log, exclusive);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using TemplateObjet;
 
 namespace RepGestionBase
@@ -18,10 +19,16 @@ namespace RepGestionBase
             _Borrowed = connection == null;
         }
 
-        /// <param name="utilisateur">the user the context acts for; the service acts for none</param>
-        public static DisposableContexteReplicateur Init(ProgressTraitment traitment, ReplicationDaemon daemon, object utilisateur, IDbConnection sqlConnection = null)
+        /// <param name="noProfil">the profile the context acts for; null for the service itself</param>
+        public static DisposableContexteReplicateur Init(ProgressTraitment traitment, ReplicationDaemon daemon, string noProfil, IDbConnection sqlConnection = null)
         {
-            return new DisposableContexteReplicateur(traitment, daemon, sqlConnection);
+            var ctx = new DisposableContexteReplicateur(traitment, daemon, sqlConnection);
+            if (!string.IsNullOrEmpty(noProfil))
+            {
+                ctx.UserParams.No_Profil = noProfil;
+                ctx.UserParams.Username = ctx.ReadRows("SELECT utilisateur FROM profil WHERE no_profil = @p0", long.Parse(noProfil)).Select(r => (string)r["utilisateur"]).FirstOrDefault() ?? "";
+            }
+            return ctx;
         }
 
         public void Dispose()

@@ -8,8 +8,9 @@ using RepGestionSQL;
 namespace RepGestionBase
 {
     /// <summary>
-    /// Settings of the service (Backend/backend.xml): its database, its zone folder, its store,
-    /// the mail gateway, the proxy of its FTP transfers and the address of the SMS gateway. The
+    /// Settings of the service (Backend/backend.xml): its database, its zone folder, its store, its
+    /// replicator number and query port, the latest version known, the mail gateway, the proxy of
+    /// its FTP transfers and the address of the SMS gateway. The
     /// database settings default to PGHOST, PGPORT, PGDATABASE, PGUSER and PGPASSWORD, else
     /// 127.0.0.1, 5432 and backend.
     /// </summary>
@@ -31,6 +32,22 @@ namespace RepGestionBase
         /// The store this back end works for.
         /// </summary>
         public long NoMagasin { get; set; }
+
+        /// <summary>
+        /// The replicator this service is; it runs the scheduled tasks of this replicator and
+        /// those of none.
+        /// </summary>
+        public long NoReplicateur { get; set; }
+
+        /// <summary>
+        /// Port the service answers queries on, on 127.0.0.1; 0 for none.
+        /// </summary>
+        public int QueryPort { get; set; }
+
+        /// <summary>
+        /// The latest version of the program known to be published; empty when none is known.
+        /// </summary>
+        public string LatestVersion { get; set; } = "";
 
         public RepRemoteConfig RemoteConfiguration { get; set; } = new RepRemoteConfig();
 

@@ -30,6 +30,21 @@ namespace RepGestionSQL
             _Sql = sql;
         }
 
+        /// <summary>
+        /// A slot the handlers may share their results through.
+        /// </summary>
+        public object ContextReturnData { get; set; }
+
+        private ProgressTraitment _Traitment;
+
+        /// <summary>
+        /// Throws once the job running the query is cancelled.
+        /// </summary>
+        public void CancelCheck()
+        {
+            _Traitment?.CancelCheck();
+        }
+
         public SQLDirectReader OnData(DataTraitmentEventHandler handler)
         {
             DatasTraitment += handler;
@@ -38,6 +53,7 @@ namespace RepGestionSQL
 
         public void Execute(ProgressTraitment traitment)
         {
+            _Traitment = traitment;
             IDbConnection connection = _Connection ?? _Pool.GetConnection(traitment);
             try
             {

@@ -262,7 +262,7 @@ namespace RepMetier
                 foreach (var row in Lists.SelectMany(l => l.Rows))
                     row.Emit(contexte, output);
                 if (!Creation && this[KeyColumn] != null)
-                    output.Add(new InstructionDelete(Ref.TableName, Convert.ToInt64(this[KeyColumn])));
+                    output.Add(new InstructionDelete(Ref.TableName, Convert.ToString(this[KeyColumn])));
                 foreach (var child in OneToOne.Where(c => c.Deleted))
                     child.Emit(contexte, output);
                 return;

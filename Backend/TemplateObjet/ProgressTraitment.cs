@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading;
 using NetworkLayer.Utilitaires;
 using TemplateObjet.Meth.Standard;
@@ -5,18 +6,41 @@ using TemplateObjet.Meth.Standard;
 namespace TemplateObjet
 {
     /// <summary>
-    /// Progress and cancellation of one running job, with its log.
+    /// Progress and cancellation of one running job, with its log; cancelling it cancels the jobs
+    /// registered under it.
     /// </summary>
     public class ProgressTraitment
     {
         private readonly CancellationTokenSource _Cancel = new CancellationTokenSource();
+        private readonly Dictionary<ProgressTraitment, CancellationTokenRegistration> _Children = new Dictionary<ProgressTraitment, CancellationTokenRegistration>();
 
-        public ProgressTraitment(UnifiedTraitment logs)
+        public ProgressTraitment(UnifiedTraitment logs, string name = "")
         {
             Logs = logs;
+            Name = name;
         }
 
         public UnifiedTraitment Logs { get; }
+
+        public string Name { get; }
+
+        public ProgressStats Stats { get; } = new ProgressStats();
+
+        public void Register(ProgressTraitment child)
+        {
+            lock (_Children)
+                _Children[child] = _Cancel.Token.Register(child.Cancel);
+        }
+
+        public void Unregister(ProgressTraitment child)
+        {
+            lock (_Children)
+                if (_Children.ContainsKey(child))
+                {
+                    _Children[child].Dispose();
+                    _Children.Remove(child);
+                }
+        }
 
         public void Cancel()
         {

@@ -54,14 +54,14 @@ namespace logger
             lock (_Lock)
                 step = _StepFormat == null ? null : string.Format(_StepFormat, _StepArgs ?? new object[0]);
             if (step != null)
-                _Owner._Log.Write("STEP", _Title + " : " + step);
+                _Owner.Write("STEP", _Title + " : " + step);
         }
 
         public void Dispose()
         {
             lock (_Owner._Processes)
                 _Owner._Processes.Remove(this);
-            _Owner._Log.Write("END", string.Format("{0} ({1:0.000} s)", _Title, _Watch.Elapsed.TotalSeconds));
+            _Owner.Write("END", string.Format("{0} ({1:0.000} s)", _Title, _Watch.Elapsed.TotalSeconds));
         }
     }
 }

@@ -5,12 +5,14 @@ using System.IO;
 namespace logger
 {
     /// <summary>
-    /// A log stream: dated lines written to its text outputs. Debug lines are written only in debug
-    /// mode.
+    /// A log stream: dated lines written to its text outputs, or kept in a file, and passed on to
+    /// a parent log. It counts its entries, errors and warnings. Debug lines are written only in
+    /// debug mode.
     /// </summary>
     public class ULog
     {
         private readonly TextWriter[] _Outputs;
+        private readonly ULog _Parent;
         private readonly object _Lock = new object();
 
         public ULog(params TextWriter[] outputs)
@@ -18,7 +20,23 @@ namespace logger
             _Outputs = outputs;
         }
 
+        /// <param name="path">the file the log is kept in; null for none</param>
+        public ULog(string path, ULog parent)
+        {
+            _Outputs = new TextWriter[0];
+            Path = path;
+            _Parent = parent;
+        }
+
+        public string Path { get; }
+
         public bool DebugMode { get; set; }
+
+        public int NbEntries { get; private set; }
+
+        public bool HasErrors { get; private set; }
+
+        public bool HasWarning { get; private set; }
 
         public void Debug(string format, params object[] args)
         {
@@ -28,14 +46,21 @@ namespace logger
 
         internal void Write(string level, string text)
         {
+            var line = string.Format("{0} {1,-7} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), level, text);
             lock (_Lock)
             {
+                NbEntries++;
+                HasErrors |= level == "ERROR";
+                HasWarning |= level == "WARNING";
                 foreach (var output in _Outputs)
                 {
-                    output.WriteLine("{0} {1,-7} {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), level, text);
+                    output.WriteLine(line);
                     output.Flush();
                 }
+                if (Path != null)
+                    File.AppendAllText(Path, line + Environment.NewLine);
             }
+            _Parent?.Write(level, text);
         }
     }
 }

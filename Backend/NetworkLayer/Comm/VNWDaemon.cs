@@ -23,6 +23,11 @@ namespace NetworkLayer.Comm
         public void Stop()
         {
             _Stop.Set();
+            OnStop();
+        }
+
+        protected virtual void OnStop()
+        {
         }
 
         protected abstract void OnRound();

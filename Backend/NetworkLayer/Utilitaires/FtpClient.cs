@@ -1,13 +1,15 @@
 using System;
 using System.IO;
 using System.Net;
+using Renci.SshNet;
 using TemplateObjet;
 
 namespace NetworkLayer.Utilitaires
 {
     /// <summary>
-    /// Sends files to the FTP server of URL: ftp, ftps (over TLS), pftp and pftps (passive
-    /// mode); through the proxy, when one is given.
+    /// Sends files to the server of URL: ftp, ftps (over TLS), pftp and pftps (passive mode)
+    /// through the proxy, when one is given; sftp over SSH. A remote name without a leading '/'
+    /// is taken in the folder of URL.
     /// </summary>
     public class FtpClient
     {
@@ -29,11 +31,24 @@ namespace NetworkLayer.Utilitaires
             _Proxy = string.IsNullOrEmpty(proxy) ? null : new WebProxy(proxy);
         }
 
+        private SftpClient _Sftp;
+
         public VNWURL URL { get; set; }
+
+        /// <summary>
+        /// A file is sent under a temporary name, then renamed, so that no reader sees it half
+        /// written.
+        /// </summary>
+        public bool TmpCSV { get; set; }
+
+        private string RemotePath(string path)
+        {
+            return path.StartsWith("/") ? path : URL.Path.TrimEnd('/') + "/" + path;
+        }
 
         private FtpWebRequest Request(string path, string method)
         {
-            var uri = new UriBuilder("ftp", URL.Host, URL.Port > 0 ? URL.Port : 21, path.StartsWith("/") ? path : "/" + path).Uri;
+            var uri = new UriBuilder("ftp", URL.Host, URL.Port > 0 ? URL.Port : 21, RemotePath(path)).Uri;
             var request = (FtpWebRequest)WebRequest.Create(uri);
             request.Method = method;
             request.Credentials = new NetworkCredential(URL.User == "" ? "anonymous" : URL.User, URL.Password);
@@ -47,44 +62,73 @@ namespace NetworkLayer.Utilitaires
         /// <summary>
         /// Logs in and opens the folder of the URL; fails on wrong credentials or a missing folder.
         /// </summary>
+        private void Send(FtpWebRequest request)
+        {
+            using (request.GetResponse())
+            {
+            }
+        }
+
         public void Login(ProgressTraitment traitment)
         {
             traitment.CancelCheck();
-            using (Request(URL.Path, WebRequestMethods.Ftp.ListDirectory).GetResponse())
+            if (URL.Protocol == "sftp")
             {
+                _Sftp = new SftpClient(URL.Host, URL.Port > 0 ? URL.Port : 22, URL.User, URL.Password);
+                _Sftp.Connect();
+                _Sftp.ChangeDirectory(URL.Path);
             }
+            else
+                Send(Request(URL.Path, WebRequestMethods.Ftp.ListDirectory));
         }
 
         public void DeleteRemoteFile(ProgressTraitment traitment, string remotePath)
         {
             traitment.CancelCheck();
-            using (Request(remotePath, WebRequestMethods.Ftp.DeleteFile).GetResponse())
-            {
-            }
+            if (_Sftp != null)
+                _Sftp.DeleteFile(RemotePath(remotePath));
+            else
+                Send(Request(remotePath, WebRequestMethods.Ftp.DeleteFile));
         }
 
         public void Upload(ProgressTraitment traitment, string localPath, string remotePath)
         {
-            var request = Request(remotePath, WebRequestMethods.Ftp.UploadFile);
+            var target = TmpCSV ? remotePath + ".tmp" : remotePath;
             using (var source = File.OpenRead(localPath))
             {
-                request.ContentLength = source.Length;
-                using (var target = request.GetRequestStream())
+                Action<long> progress = sent => UploadProgress?.Invoke(this, new UploadProgressEventArgs() { PercentProgress = (int)(sent * 100 / Math.Max(1, source.Length)), RemoteFileName = remotePath });
+                if (_Sftp != null)
+                    _Sftp.UploadFile(source, RemotePath(target), sent => { traitment.CancelCheck(); progress((long)sent); });
+                else
                 {
-                    var buffer = new byte[65536];
-                    int read;
-                    long sent = 0;
-                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    var request = Request(target, WebRequestMethods.Ftp.UploadFile);
+                    request.ContentLength = source.Length;
+                    using (var stream = request.GetRequestStream())
                     {
-                        traitment.CancelCheck();
-                        target.Write(buffer, 0, read);
-                        sent += read;
-                        UploadProgress?.Invoke(this, new UploadProgressEventArgs() { PercentProgress = (int)(sent * 100 / Math.Max(1, source.Length)), RemoteFileName = remotePath });
+                        var buffer = new byte[65536];
+                        int read;
+                        long sent = 0;
+                        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            traitment.CancelCheck();
+                            stream.Write(buffer, 0, read);
+                            sent += read;
+                            progress(sent);
+                        }
                     }
+                    Send(request);
                 }
             }
-            using (request.GetResponse())
+            if (TmpCSV)
             {
+                if (_Sftp != null)
+                    _Sftp.RenameFile(RemotePath(target), RemotePath(remotePath));
+                else
+                {
+                    var rename = Request(target, WebRequestMethods.Ftp.Rename);
+                    rename.RenameTo = Path.GetFileName(remotePath);
+                    Send(rename);
+                }
             }
         }
 
@@ -93,7 +137,9 @@ namespace NetworkLayer.Utilitaires
         /// </summary>
         public void Close()
         {
-            if (URL != null)
+            if (_Sftp != null)
+                _Sftp.Dispose();
+            else if (URL != null)
                 ServicePointManager.FindServicePoint(new UriBuilder("ftp", URL.Host, URL.Port > 0 ? URL.Port : 21).Uri).CloseConnectionGroup(_Group);
         }
     }

@@ -24,6 +24,11 @@ namespace RepGestionBase.Replication
         /// </summary>
         public bool Erreur { get; set; } = true;
 
+        /// <summary>
+        /// True when the change is not to be spread to the other sites (it never is here).
+        /// </summary>
+        public bool DNRAM { get; set; }
+
         internal abstract void Apply(IDbCommand command, NoReturns returns);
 
         /// <summary>

@@ -5,14 +5,14 @@ namespace RepGestionBase.Replication
     /// <summary>
     /// Deletes the row no_table = no.
     /// </summary>
-    internal class InstructionDelete : Instruction
+    public class InstructionDelete : Instruction
     {
         private readonly long _No;
 
-        internal InstructionDelete(string table, long no)
+        public InstructionDelete(string table, string no)
             : base(table)
         {
-            _No = no;
+            _No = long.Parse(no, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         internal override void Apply(IDbCommand command, NoReturns returns)

@@ -40,6 +40,16 @@ namespace TemplateObjet.API
         }
 
         /// <summary>
+        /// A label as it is shown: its first letter in capital.
+        /// </summary>
+        public static string Style(string label)
+        {
+            if (string.IsNullOrEmpty(label))
+                return label;
+            return char.ToUpper(label[0]) + label.Substring(1);
+        }
+
+        /// <summary>
         /// Syntax check of one e-mail address.
         /// </summary>
         public static bool IsMail(string s)
