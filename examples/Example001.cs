@@ -25,7 +25,7 @@ namespace Examples
   diaporama <no>
   diaporama-deplacer <no> <no_photo> <position>
   diaporama-supprimer <no> <no_photo>
-  message <no_profil expéditeur> <sujet> <texte court> <corps html> [--zip] [pj=<fichier>]... <destinataire>...";
+  message <no_profil expéditeur> <sujet> <texte court> <corps html> [--zip] [pj=<fichier>]... <destinataire>..." + Example001Taches.Usage;
 
         public static int Run(ContexteMetier ctx, string[] args)
         {
@@ -108,6 +108,9 @@ namespace Examples
                     Console.WriteLine("message '{0}' remis au service pour {1} destinataires", message.Subject, message.Recipients.Length);
                     return 0;
                 default:
+                    var result = Example001Taches.Run(ctx, args);
+                    if (result >= 0)
+                        return result;
                     Console.Error.WriteLine(Usage);
                     return 2;
             }
