@@ -63,3 +63,17 @@ CREATE TABLE rep_revision (no_rep_revision bigserial PRIMARY KEY, no_job bigint 
 CREATE TABLE rep_queued_work (no_rep_queued_work bigserial PRIMARY KEY, type text NOT NULL DEFAULT '', xml text NOT NULL, due timestamp NOT NULL, enqueued boolean NOT NULL DEFAULT false, failed boolean NOT NULL DEFAULT false, t_creation timestamp NOT NULL DEFAULT now());
 -- Scheduled tasks: schedule fields as cron-like texts, options as flags, run dates as yyyy-MM-dd HH:mm:ss texts.
 CREATE TABLE crontab (no_crontab bigserial PRIMARY KEY, no_profil bigint, no_rep_replicateur bigint, libelle text NOT NULL DEFAULT '', operation text NOT NULL DEFAULT '', args text NOT NULL DEFAULT '', options integer NOT NULL DEFAULT 0, minutes text NOT NULL DEFAULT '*', heures text NOT NULL DEFAULT '*', jom text NOT NULL DEFAULT '*', mois text NOT NULL DEFAULT '*', annee text NOT NULL DEFAULT '*', jos text NOT NULL DEFAULT '*', send_report_to text NOT NULL DEFAULT '', lastexecution text, lastexecution_we text, nextexecution text, quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+-- Id mappings (MegaMappage): named maps, their categories, and pairs of an internal number and an external id.
+CREATE TABLE mega_mappage_map (no_mega_mappage_map bigserial PRIMARY KEY, nom text NOT NULL UNIQUE);
+CREATE TABLE mega_mappage_category (no_mega_mappage_category bigserial PRIMARY KEY, no_mega_mappage_map bigint NOT NULL REFERENCES mega_mappage_map, nom text NOT NULL, UNIQUE (no_mega_mappage_map, nom));
+CREATE TABLE mega_mappage_item (no_mega_mappage_item bigserial PRIMARY KEY, no_mega_mappage_category bigint NOT NULL REFERENCES mega_mappage_category, no_interne bigint NOT NULL, no_externe text NOT NULL, UNIQUE (no_mega_mappage_category, no_interne));
+-- Members (customers), their addresses, families, cards and card types, their cached key at the loyalty service, mailings.
+-- The member queries join these tables with USING and name columns without alias: no name repeats among them.
+CREATE TABLE familleclient (no_familleclient bigserial PRIMARY KEY, libelle text NOT NULL DEFAULT '');
+CREATE TABLE adresses (no_adresses bigserial PRIMARY KEY, adresse1 text NOT NULL DEFAULT '', adresse2 text NOT NULL DEFAULT '', code_postal text NOT NULL DEFAULT '', ville text NOT NULL DEFAULT '', no_pays bigint NOT NULL REFERENCES pays);
+CREATE TABLE membre (no_membre bigserial PRIMARY KEY, nom text NOT NULL DEFAULT '', prenom text NOT NULL DEFAULT '', sexe integer NOT NULL DEFAULT 0, tel1 text NOT NULL DEFAULT '', mail text NOT NULL DEFAULT '', jj1 integer NOT NULL DEFAULT 0, mm1 integer NOT NULL DEFAULT 0, aa1 integer NOT NULL DEFAULT 0, flag integer NOT NULL DEFAULT 0, memo text NOT NULL DEFAULT '', quarantaine integer NOT NULL DEFAULT 0, no_familleclient bigint REFERENCES familleclient, no_adresses bigint REFERENCES adresses);
+CREATE TABLE typecarte (no_typecarte bigserial PRIMARY KEY, libelle text NOT NULL DEFAULT '');
+CREATE TABLE carte (no_carte bigserial PRIMARY KEY, no_membre bigint REFERENCES membre, no_typecarte bigint REFERENCES typecarte, n_point integer NOT NULL DEFAULT 0);
+CREATE TABLE codecarte (no_codecarte bigserial PRIMARY KEY, no_carte bigint NOT NULL REFERENCES carte, no_code bigint NOT NULL REFERENCES code);
+CREATE TABLE cachemembre (no_cachemembre bigserial PRIMARY KEY, cle text NOT NULL, no_membre bigint NOT NULL REFERENCES membre);
+CREATE TABLE mailingmembre (no_mailingmembre bigserial PRIMARY KEY, no_mailing bigint NOT NULL, no_membre bigint NOT NULL REFERENCES membre);

@@ -8,7 +8,7 @@ namespace RepClient
     /// </summary>
     public class ParamsValues : IParamsValues
     {
-        public LocalComportement LocalComportement { get; } = new LocalComportement();
+        public LocalComportement LocalComportement { get; set; } = new LocalComportement();
 
         public string No_Profil { get; set; } = "";
 

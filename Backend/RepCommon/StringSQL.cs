@@ -57,6 +57,14 @@ namespace RepCommon
         }
 
         /// <summary>
+        /// yyyy-MM-dd, without quotes.
+        /// </summary>
+        public static string FormatSQLDate(DateTime date)
+        {
+            return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
         /// yyyy-MM-dd HH:mm:ss, without quotes.
         /// </summary>
         public static string FormatSQLDateTime(DateTime date)

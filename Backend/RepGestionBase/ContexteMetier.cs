@@ -23,6 +23,7 @@ namespace RepGestionBase
             Config = config;
             Pool = config.CreatePool();
             ProgressTraitment = progressTraitment;
+            UserParams = new ParamsValues() { LocalComportement = config.LocalComportement };
         }
 
         /// <summary>
@@ -44,7 +45,7 @@ namespace RepGestionBase
         /// <summary>
         /// The settings of the user the job runs for.
         /// </summary>
-        public ParamsValues UserParams { get; } = new ParamsValues();
+        public ParamsValues UserParams { get; }
 
         /// <summary>
         /// Calls onRow once per row, the reader standing on that row.
@@ -123,6 +124,11 @@ namespace RepGestionBase
                 list.Add(Convert.ToInt64(result.DataReader.GetValue(0), CultureInfo.InvariantCulture));
             });
             return list;
+        }
+
+        public NoReturns SendToReplicateur(RepJob job)
+        {
+            return SendToReplicateur(job.Instructions, job.Priority, job.JobType);
         }
 
         public NoReturns SendToReplicateur(Instruction instruction, RepPriorities priority, JobTypes jobType)

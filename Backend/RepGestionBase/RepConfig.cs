@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using Npgsql;
 using RepClient.Utilitaires;
 using RepGestionSQL;
+using TemplateObjet.ParamsControl;
 
 namespace RepGestionBase
 {
@@ -48,6 +49,11 @@ namespace RepGestionBase
         /// The latest version of the program known to be published; empty when none is known.
         /// </summary>
         public string LatestVersion { get; set; } = "";
+
+        /// <summary>
+        /// How the program behaves on this site: the users' settings.
+        /// </summary>
+        public LocalComportement LocalComportement { get; set; } = new LocalComportement();
 
         public RepRemoteConfig RemoteConfiguration { get; set; } = new RepRemoteConfig();
 

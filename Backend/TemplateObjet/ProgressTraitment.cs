@@ -62,6 +62,16 @@ namespace TemplateObjet
         }
 
         /// <summary>
+        /// Enters the monitor of the object (the caller exits it), waiting as long as needed, but
+        /// throws as soon as the job is cancelled.
+        /// </summary>
+        public void CancelableEnterMonitor(object syncObj)
+        {
+            while (!Monitor.TryEnter(syncObj, 100))
+                CancelCheck();
+        }
+
+        /// <summary>
         /// Waits, but throws as soon as the job is cancelled.
         /// </summary>
         public void CancelableSleep(int milliseconds)

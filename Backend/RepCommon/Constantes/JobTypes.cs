@@ -6,6 +6,7 @@ namespace RepCommon.Constantes
     public enum JobTypes
     {
         Object = 0,
-        _1_PriseDeCommande = 1
+        _1_PriseDeCommande = 1,
+        PATCH = 2
     }
 }

@@ -12,6 +12,15 @@ namespace RepGestionBase.Replication
 
         internal long NoJob { get; set; }
 
+        /// <summary>
+        /// The key generated for the last row the job inserted into the table; null when none.
+        /// </summary>
+        public object ReturnNo_Interne(string table)
+        {
+            long no;
+            return _Generated.TryGetValue(table, out no) ? (object)no : null;
+        }
+
         internal void Add(string table, long no)
         {
             _Generated[table] = no;

@@ -49,6 +49,12 @@ namespace TemplateObjet.API
             return char.ToUpper(label[0]) + label.Substring(1);
         }
 
+        public static bool IsInt64(string s)
+        {
+            long value;
+            return long.TryParse(s, out value);
+        }
+
         /// <summary>
         /// Syntax check of one e-mail address.
         /// </summary>
