@@ -25,7 +25,7 @@ namespace Examples
   diaporama <no>
   diaporama-deplacer <no> <no_photo> <position>
   diaporama-supprimer <no> <no_photo>
-  message <no_profil expéditeur> <sujet> <texte court> <corps html> [--zip] [pj=<fichier>]... <destinataire>..." + Example001Taches.Usage;
+  message <no_profil expéditeur> <sujet> <texte court> <corps html> [--zip] [pj=<fichier>]... <destinataire>..." + Example001Taches.Usage + Example001Fidelite.Usage;
 
         public static int Run(ContexteMetier ctx, string[] args)
         {
@@ -109,6 +109,8 @@ namespace Examples
                     return 0;
                 default:
                     var result = Example001Taches.Run(ctx, args);
+                    if (result < 0)
+                        result = Example001Fidelite.Run(ctx, args);
                     if (result >= 0)
                         return result;
                     Console.Error.WriteLine(Usage);
@@ -127,7 +129,7 @@ namespace Examples
                 pays.GetPaysCodeISO3166n1(), pays.GetPaysCodeISO3166a2(), pays.GetPaysCodeISO3166a3(), pays.GetPaysPrefixTelephoneInternational(), pays.GetPaysRegexTel1());
         }
 
-        private static object Scalar(ContexteMetier ctx, string sql, object value)
+        internal static object Scalar(ContexteMetier ctx, string sql, object value)
         {
             using (var connection = (NpgsqlConnection)ctx.Pool.GetConnection(ctx.ProgressTraitment))
             using (var command = new NpgsqlCommand(sql, connection))
