@@ -77,3 +77,9 @@ CREATE TABLE carte (no_carte bigserial PRIMARY KEY, no_membre bigint REFERENCES 
 CREATE TABLE codecarte (no_codecarte bigserial PRIMARY KEY, no_carte bigint NOT NULL REFERENCES carte, no_code bigint NOT NULL REFERENCES code);
 CREATE TABLE cachemembre (no_cachemembre bigserial PRIMARY KEY, cle text NOT NULL, no_membre bigint NOT NULL REFERENCES membre);
 CREATE TABLE mailingmembre (no_mailingmembre bigserial PRIMARY KEY, no_mailing bigint NOT NULL, no_membre bigint NOT NULL REFERENCES membre);
+-- Sales lines the reports read (one article sold in a shop), and the aggregates the report SQL connector uses:
+-- ARRAY_ACCUM gathers the values of a group into an array, DCOUNT counts the distinct values of such arrays.
+CREATE TABLE vente (no_vente bigserial PRIMARY KEY, no_magasin bigint NOT NULL REFERENCES magasin, no_article bigint NOT NULL REFERENCES article, quantite integer NOT NULL DEFAULT 1, montant numeric(12,2) NOT NULL DEFAULT 0, date_vente date NOT NULL DEFAULT current_date);
+CREATE AGGREGATE array_accum(anycompatible) (sfunc = array_append, stype = anycompatiblearray, initcond = '{}');
+CREATE FUNCTION dcount_final(anycompatiblearray) RETURNS bigint AS 'SELECT count(DISTINCT x) FROM unnest($1) AS x' LANGUAGE sql IMMUTABLE;
+CREATE AGGREGATE dcount(anycompatiblearray) (sfunc = array_cat, stype = anycompatiblearray, initcond = '{}', finalfunc = dcount_final);

@@ -34,10 +34,12 @@ namespace Examples
                 {
                     case "001":
                         return Example001.Run(ctx, args.Skip(1).ToArray());
+                    case "002":
+                        return Example002.Run(ctx, args.Skip(1).ToArray());
                     case "003":
                         return Example003.Run(ctx, args.Skip(1).ToArray());
                     default:
-                        Console.Error.WriteLine("usage: Examples.exe 001|003 ...");
+                        Console.Error.WriteLine("usage: Examples.exe 001|002|003 ...");
                         return 2;
                 }
             }

@@ -23,6 +23,17 @@ namespace RepCommon
         }
 
         /// <summary>
+        /// The values of an IN list, in invariant form (dates as yyyy-MM-dd HH:mm:ss), quoted (quotes doubled) when quote, in
+        /// parentheses when withParentheses; NULL when there is none.
+        /// </summary>
+        public static string GenerationIN<T>(IEnumerable<T> values, bool quote, bool withParentheses)
+        {
+            var list = values.Select(v => v is DateTime date ? FormatSQLDateTime(date) : Convert.ToString(v, CultureInfo.InvariantCulture)).Select(v => quote ? "'" + v.Replace("'", "''") + "'" : v).ToList();
+            var text = list.Count == 0 ? "NULL" : string.Join(",", list);
+            return withParentheses ? "(" + text + ")" : text;
+        }
+
+        /// <summary>
         /// The values of an IN list as quoted texts, without the parentheses; NULL when there is
         /// none.
         /// </summary>

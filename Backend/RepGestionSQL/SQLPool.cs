@@ -17,6 +17,13 @@ namespace RepGestionSQL
             _ConnectionString = connectionString;
         }
 
+        private InfoTables _BaseSchema;
+
+        /// <summary>
+        /// The columns of the database's tables.
+        /// </summary>
+        public InfoTables BaseSchema => _BaseSchema ?? (_BaseSchema = new InfoTables(this));
+
         public IDbConnection GetConnection(ProgressTraitment traitment)
         {
             traitment?.CancelCheck();
