@@ -25,6 +25,12 @@ namespace RepGestionBase
         public string DbPassword { get; set; } = Environment.GetEnvironmentVariable("PGPASSWORD") ?? "backend";
 
         /// <summary>
+        /// The version of the database server the program needs ("15.4", or "16" for 16.0); an
+        /// older server is to be upgraded.
+        /// </summary>
+        public string DbVersionRequired { get; set; } = "15.0";
+
+        /// <summary>
         /// The service's data folder: spooled files, its log.
         /// </summary>
         public string ZonePath { get; set; } = Path.Combine(Path.GetTempPath(), "backend-zone");
