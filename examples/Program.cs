@@ -38,8 +38,10 @@ namespace Examples
                         return Example002.Run(ctx, args.Skip(1).ToArray());
                     case "003":
                         return Example003.Run(ctx, args.Skip(1).ToArray());
+                    case "004":
+                        return Example004.Run(ctx, args.Skip(1).ToArray());
                     default:
-                        Console.Error.WriteLine("usage: Examples.exe 001|002|003 ...");
+                        Console.Error.WriteLine("usage: Examples.exe 001|002|003|004 ...");
                         return 2;
                 }
             }
