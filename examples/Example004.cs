@@ -28,7 +28,7 @@ namespace Examples
             SGBDM.Load(ctx);
             Console.WriteLine("serveur {0} : version {1}, version requise {2}", SGBDM.ListeConnexions.DbURL, SGBDM.ListeConnexions.Version_Actuelle, SGBDM.ListeConnexions.Version_A_Avoir);
 
-            using (var main = new Form { Text = "Polaris", ClientSize = new Size(640, 400), StartPosition = FormStartPosition.CenterScreen })
+            using (var main = new Form { Text = "Fenêtre principale", ClientSize = new Size(640, 400), StartPosition = FormStartPosition.CenterScreen })
             {
                 WindowsManager.Manager.MainWindow = main;
                 main.Show();
