@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using LoadResources;
 using RepClient;
 using RepGestionSQL;
+using TemplateObjet.API;
 
 namespace Filters
 {
@@ -51,7 +52,7 @@ namespace Filters
                         string operateur = ((string)condition.Attribute("operateur") ?? "=").Trim().ToUpperInvariant();
                         if (!_Operateurs.Contains(operateur))
                             throw new NotSupportedException(LoadPack.StringFormat("Opérateur '{0}' de filtre inconnu", operateur));
-                        string valeur = ((string)condition.Attribute("valeur") ?? "").Replace("'", "''");
+                        string valeur = FormatString.SqlEscape((string)condition.Attribute("valeur") ?? "");
                         conditions.Add(Champ((string)condition.Attribute("champ")) + " " + operateur + " '" + valeur + "'");
                     }
                 }

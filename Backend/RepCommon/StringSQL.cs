@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using TemplateObjet.API;
 
 namespace RepCommon
 {
@@ -28,7 +29,7 @@ namespace RepCommon
         /// </summary>
         public static string GenerationIN<T>(IEnumerable<T> values, bool quote, bool withParentheses)
         {
-            var list = values.Select(v => v is DateTime date ? FormatSQLDateTime(date) : Convert.ToString(v, CultureInfo.InvariantCulture)).Select(v => quote ? "'" + v.Replace("'", "''") + "'" : v).ToList();
+            var list = values.Select(v => v is DateTime date ? FormatSQLDateTime(date) : Convert.ToString(v, CultureInfo.InvariantCulture)).Select(v => quote ? "'" + FormatString.SqlEscape(v) + "'" : v).ToList();
             var text = list.Count == 0 ? "NULL" : string.Join(",", list);
             return withParentheses ? "(" + text + ")" : text;
         }

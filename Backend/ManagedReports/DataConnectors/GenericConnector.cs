@@ -6,6 +6,7 @@ using ManagedReports.Elements;
 using RepCommon;
 using RepGestionBase;
 using RepMetier;
+using TemplateObjet.API;
 
 namespace ManagedReports.DataConnectors
 {
@@ -126,7 +127,7 @@ namespace ManagedReports.DataConnectors
             else if (value is string || value is char || value is DateTime)
             {
                 string text = value is DateTime ? StringSQL.FormatSQLDateTime((DateTime)value) : value.ToString();
-                _AutoFilters[key] = "'" + text.Replace("'", "''") + "'";
+                _AutoFilters[key] = "'" + FormatString.SqlEscape(text) + "'";
             }
             else if (value is bool)
             {
