@@ -40,15 +40,18 @@ namespace Backend
                     task.Run(ctx, ServiceName);
         }
 
-        private string Launch(string payload)
+        /// <summary>
+        /// The task launched runs for the profile that asks for it.
+        /// </summary>
+        private string Launch(NetworkLayer.Comm.VNWPacket query)
         {
-            var args = CronTacheLaunchArgs.LoadFromXMLWithError(payload);
+            var args = CronTacheLaunchArgs.LoadFromXMLWithError(query.Payload);
             var task = CronTache.CreateFromOperation(args.PluginName + "|" + args.EntryName);
             task.Libelle = args.Libelle;
             task.Flags = args.Flags;
             task.Config = args.ConfigurationString;
             task.SendReportTo = args.SendReportTo;
-            using (var ctx = DisposableContexteReplicateur.Init(new ProgressTraitment(_Daemon.Logs, "LAUNCHCRON"), _Daemon, null))
+            using (var ctx = DisposableContexteReplicateur.Init(new ProgressTraitment(_Daemon.Logs, "LAUNCHCRON"), _Daemon, query.NoProfil))
                 return task.Run(ctx, ServiceName);
         }
     }

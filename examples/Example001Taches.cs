@@ -20,7 +20,7 @@ namespace Examples
         internal const string Usage = @"
   taches-systeme <no_profil> <adresse des rapports>
   tache <plugin|type> ""<min heure jour mois année jour-semaine>"" <libellé> <no_profil> [adresse des rapports]
-  tache-lancer <plugin> <type> <libellé> [adresse des rapports]
+  tache-lancer <plugin> <type> <libellé> <no_profil> [adresse des rapports]
   fichiers <no_profil> <url> <destinataires> [--zip] <fichier>...
   soap <pop3://utilisateur:mot-de-passe@hôte:port/>";
 
@@ -49,9 +49,11 @@ namespace Examples
                     if (tache.GetNextExecution(DateTime.Now).Year <= 2000)
                         Console.WriteLine("  aucune prochaine exécution");
                     return 0;
-                case "tache-lancer" when args.Length >= 4:
-                    var lancement = new CronTacheLaunchArgs(args[3], args[1], args[2], CronTabOptions.SendOnlyWhenError, "", args.Length > 4 ? args[4] : "");
-                    Console.WriteLine(lancement.GetQuery().Send("127.0.0.1", ctx.Config.QueryPort));
+                case "tache-lancer" when args.Length >= 5:
+                    var lancement = new CronTacheLaunchArgs(args[3], args[1], args[2], CronTabOptions.SendOnlyWhenError, "", args.Length > 5 ? args[5] : "");
+                    var requete = lancement.GetQuery();
+                    requete.NoProfil = args[4];
+                    Console.WriteLine(requete.Send("127.0.0.1", ctx.Config.QueryPort));
                     return 0;
                 case "fichiers" when args.Length >= 5:
                     // A task's results are temporary files of its own folder, sent under their final
@@ -66,14 +68,13 @@ namespace Examples
                     Console.WriteLine("{0} fichiers envoyés sur {1}", fichiers.Length, VNWURL.FromString(args[2]).ToSecureString());
                     return 0;
                 case "soap" when args.Length == 2:
+                    // The import runs as any task of a plugin, behind the licence check.
+                    var import = CronTache.CreateFromOperation("Examples|" + typeof(ImportCommandes).FullName);
+                    import.Libelle = "Import des commandes";
+                    import.Config = new ImportCommandes.Reglages() { Adresse = args[1] }.ToXml();
                     using (var service = Service(ctx))
-                    {
-                        var import = new ImportCommandes() { Config = "" };
-                        import.Adresse = VNWURL.FromString(args[1]);
-                        var resultat = import.Importer(service);
-                        Console.WriteLine(resultat.Message);
-                        return resultat.IsError ? 1 : 0;
-                    }
+                        Console.WriteLine(import.Run(service, "Examples"));
+                    return 0;
                 default:
                     return -1;
             }
@@ -96,13 +97,12 @@ namespace Examples
         {
             public class Reglages : SerializableXml<Reglages>
             {
+                public string Adresse = "";
             }
-
-            public VNWURL Adresse;
 
             protected override VNWURL GetImportConfiguration()
             {
-                return Adresse;
+                return VNWURL.FromString(_Configuration.Adresse);
             }
 
             protected override void ProcessSOAP(ContexteReplicateur ctx, SOAPEnvironment SOAP_Env)
@@ -110,16 +110,6 @@ namespace Examples
                 if (!SOAP_Env.SOAPMessage.Contains("Envelope"))
                     throw new SOAPException(string.Format("Message «{0}» refusé : pas d'enveloppe SOAP", SOAP_Env.MessageSubject));
                 Console.WriteLine("reçu de {0} <{1}> : «{2}»", SOAP_Env.ContactName, SOAP_Env.ContactEmail, SOAP_Env.SOAPMessage.Trim());
-            }
-
-            /// <summary>
-            /// Runs the import itself, as the task does once allowed to run.
-            /// </summary>
-            public CronTacheRunOutArgs Importer(ContexteReplicateur ctx)
-            {
-                var resultat = new CronTacheRunOutArgs();
-                Run(ctx, resultat);
-                return resultat;
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Examples
                 progress.Cancel();
             };
             // As any program of the back end, it starts the plugins first (channels of messages...).
-            PluginManager.DefaultManager.LoadPlugins(typeof(ContexteMetier).Assembly);
+            PluginManager.DefaultManager.LoadPlugins(typeof(ContexteMetier).Assembly, typeof(Program).Assembly);
             var settings = Environment.GetEnvironmentVariable("BACKEND_SETTINGS") ?? "Backend/backend.xml";
             var ctx = new ContexteMetier(File.Exists(settings) ? RepConfig.Load(settings) : new RepConfig(), progress);
             try

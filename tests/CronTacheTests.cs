@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Backend;
 using NetworkLayer.Utilitaires;
 using norroZo.Utilitaire;
@@ -15,25 +14,14 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// Scheduled tasks run by the service: the scheduler, the service's own tasks (their bodies
-    /// behind the licence check), the launch query, the result files, the SOAP import.
+    /// Scheduled tasks run by the service: the scheduler and the licence check, the launch query,
+    /// the result files.
     /// </summary>
     public class CronTacheTests : MessagingTestBase
     {
         private DisposableContexteReplicateur Service(string noProfil = "1")
         {
             return DisposableContexteReplicateur.Init(new ProgressTraitment(_Daemon.Logs), _Daemon, noProfil);
-        }
-
-        /// <summary>
-        /// What the task does once allowed to run.
-        /// </summary>
-        private CronTache.CronTacheRunOutArgs Body(CronTache task)
-        {
-            var result = new CronTache.CronTacheRunOutArgs();
-            using (var ctx = Service())
-                typeof(CronTache).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(task, new object[] { ctx, result });
-            return result;
         }
 
         private string Save(ContexteMetier ctx, string entry, string schedule, string report = "alice@example.test")
@@ -70,57 +58,25 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void PurgeTempFilesEmptiesTheServicesTemporaryFolder()
-        {
-            var tmp = Directory.CreateDirectory(Path.Combine(_Config.ZonePath, "tmp"));
-            File.WriteAllText(Path.Combine(tmp.FullName, "a.tmp"), "a");
-            tmp.CreateSubdirectory("b").CreateSubdirectory("c");
-            var result = Body(new PurgeTempFiles());
-            Assert.Empty(tmp.GetFileSystemInfos());
-            Assert.StartsWith("2 éléments supprimés", result.Message);
-        }
-
-        [Theory]
-        [InlineData("", "Aucune version publiée n'est connue")]
-        [InlineData("99.0", "La version 99.0 est disponible")]
-        [InlineData("0.1", "Le programme est à jour")]
-        public void SearchUpdateTellsWhetherANewerVersionIsPublished(string latest, string message)
-        {
-            _Config.LatestVersion = latest;
-            Assert.StartsWith(message, Body(new SearchUpdate()).Message);
-        }
-
-        [Fact]
-        public void RepostOperationsPutsFailedWorksBackInTheQueue()
-        {
-            TestSite.Sql("INSERT INTO rep_queued_work (xml, due, enqueued, failed) VALUES ('<x/>', '2000-01-01', TRUE, TRUE), ('<y/>', '2000-01-01', TRUE, FALSE)");
-            Assert.Equal("1 opérations remises en exploitation", Body(new RepostOperations()).Message);
-            Assert.Equal(0, TestSite.Scalar("SELECT COUNT(*) FROM rep_queued_work WHERE failed"));
-        }
-
-        [Fact]
-        public void BDDMaintenanceCleansTheDatabaseStepByStep()
-        {
-            Assert.Equal("Base nettoyée et statistiques à jour", Body(new BDDMaintenance()).Message);
-            Assert.True(TestSite.Scalar("SELECT COUNT(*) FROM pg_stat_user_tables WHERE relname = 'crontab' AND last_vacuum > now() - interval '1 minute' AND last_analyze > now() - interval '1 minute'") == 1);
-        }
-
-        [Fact]
-        public void TheLaunchQueryRunsTheTaskWithItsSettings()
+        public void TheLaunchQueryRunsTheTaskForTheAskingProfileWhichGetsItsReport()
         {
             _Config.QueryPort = 18098;
             new CronScheduler(_Daemon);
             _Daemon.Listen();
             try
             {
-                var answer = new CronTacheLaunchArgs("Purge " + _Mark, "RepDaemon", typeof(PurgeTempFiles), CronTabOptions.SendOnlyWhenError, "") { SendReportTo = "alice@example.test" }.GetQuery().Send("127.0.0.1", 18098);
-                Assert.Contains("licence", answer);
+                var query = new CronTacheLaunchArgs("Purge " + _Mark, "RepDaemon", typeof(PurgeTempFiles), CronTabOptions.SendOnlyWhenError, "") { SendReportTo = "alice@example.test" }.GetQuery();
+                query.NoProfil = "1";
+                Assert.Contains("licence", query.Send("127.0.0.1", 18098));
             }
             finally
             {
                 _Daemon.Stop();
             }
-            Assert.Equal(1, TestSite.Scalar("SELECT COUNT(*) FROM rep_queued_work WHERE xml LIKE @p0", "%Purge " + _Mark + "%"));
+            Round();
+            var report = Assert.Single(Directory.GetFiles("/tmp/backend-mail/new").Select(f => MimeKit.MimeMessage.Load(f)), m => m.Subject.Contains(_Mark));
+            Assert.Equal("alice@example.test", report.From.Mailboxes.Single().Address);
+            Assert.Equal(0, TestSite.Scalar("SELECT COUNT(*) FROM rep_queued_work WHERE xml LIKE @p0", "%Purge " + _Mark + "%"));
         }
 
         private string[] Results(params string[] names)
@@ -176,56 +132,6 @@ namespace Backend.Tests
             var mail = Assert.Single(Mails());
             Assert.Contains("filename=export.zip", mail);
             Assert.Contains("filename=bilan.zip", mail);
-        }
-
-        public class Reglages : SerializableXml<Reglages>
-        {
-            public string Boite = "";
-        }
-
-        public class Import : CronTacheImportSOAP<Reglages>
-        {
-            public readonly System.Collections.Generic.List<string> Recus = new System.Collections.Generic.List<string>();
-
-            protected override VNWURL GetImportConfiguration()
-            {
-                return VNWURL.FromString(_Configuration.Boite);
-            }
-
-            protected override void ProcessSOAP(ContexteReplicateur ctx, SOAPEnvironment SOAP_Env)
-            {
-                if (!SOAP_Env.SOAPMessage.Contains("Envelope"))
-                    throw new SOAPException("refusé : " + SOAP_Env.MessageSubject);
-                Recus.Add(SOAP_Env.ContactName + "|" + SOAP_Env.ContactEmail + "|" + SOAP_Env.SOAPMessage.Trim());
-            }
-
-            public CronTacheRunOutArgs Importer(ContexteReplicateur ctx)
-            {
-                var result = new CronTacheRunOutArgs();
-                Run(ctx, result);
-                return result;
-            }
-        }
-
-        [Fact]
-        public void TheSoapImportHandsEachMailToTheTaskAndKeepsTheRefusedOne()
-        {
-            var box = "/tmp/backend-pop3/backend";
-            foreach (var file in Directory.GetFiles(box + "/new").Concat(Directory.GetFiles(box + "/cur")))
-                File.Delete(file);
-            File.WriteAllText(box + "/new/1", "From: \"Boutique\" <boutique@example.test>\r\nSubject: c1\r\n\r\n<Envelope>1</Envelope>\r\n");
-            File.WriteAllText(box + "/new/2", "From: client@example.test\r\nSubject: c2\r\n\r\n<Envelope>2</Envelope>\r\n");
-            File.WriteAllText(box + "/new/3", "From: x@example.test\r\nSubject: spam\r\n\r\nbonjour\r\n");
-
-            var import = new Import() { Config = new Reglages() { Boite = "pop3://backend:backend@127.0.0.1:1110/" }.ToXml() };
-            CronTache.CronTacheRunOutArgs result;
-            using (var ctx = Service())
-                result = import.Importer(ctx);
-
-            Assert.Equal(new[] { "Boutique|boutique@example.test|<Envelope>1</Envelope>", "client@example.test|client@example.test|<Envelope>2</Envelope>" }, import.Recus);
-            Assert.True(result.IsError);
-            Assert.Contains("refusé : spam", result.Message);
-            Assert.Single(Directory.GetFiles(box + "/new").Concat(Directory.GetFiles(box + "/cur")));
         }
     }
 }

@@ -30,7 +30,7 @@ namespace RepGestionBase
     public class ReplicationDaemon : VNWDaemon
     {
         private readonly ContexteMetier _Ctx;
-        private readonly Dictionary<string, Func<string, string>> _QueryHandlers = new Dictionary<string, Func<string, string>>();
+        private readonly Dictionary<string, Func<VNWPacket, string>> _QueryHandlers = new Dictionary<string, Func<VNWPacket, string>>();
         private TcpListener _Listener;
 
         public event Action<ReplicationDaemon> EvRound;
@@ -64,7 +64,7 @@ namespace RepGestionBase
         /// <summary>
         /// The handler answers the queries of the command with the text it returns.
         /// </summary>
-        public void AddQueryHandler(string command, Func<string, string> handler)
+        public void AddQueryHandler(string command, Func<VNWPacket, string> handler)
         {
             _QueryHandlers[command] = handler;
         }
@@ -88,10 +88,10 @@ namespace RepGestionBase
                             string answer;
                             try
                             {
-                                Func<string, string> handler;
+                                Func<VNWPacket, string> handler;
                                 if (!_QueryHandlers.TryGetValue(query.Command, out handler))
                                     throw new NotSupportedException(LoadPack.StringFormat("Requête inconnue : {0}", query.Command));
-                                answer = handler(query.Payload);
+                                answer = handler(query);
                             }
                             catch (Exception ex)
                             {

@@ -5,8 +5,9 @@ using System.Text;
 namespace NetworkLayer.Comm
 {
     /// <summary>
-    /// A query to the service: a command and its text. On the wire, over TCP, the command on the
-    /// first line, then the text to the end of the sending; the answer is the text sent back.
+    /// A query to the service: a command, the profile that asks it and its text. On the wire, over
+    /// TCP, the command on the first line, the profile on the second, then the text to the end of
+    /// the sending; the answer is the text sent back.
     /// </summary>
     public class VNWPacket
     {
@@ -19,6 +20,11 @@ namespace NetworkLayer.Comm
         public string Command { get; }
 
         public string Payload { get; }
+
+        /// <summary>
+        /// The profile the query is asked for; empty for none.
+        /// </summary>
+        public string NoProfil { get; set; } = "";
 
         public static VNWPacket BuildQuery(string command, string payload)
         {
@@ -33,7 +39,7 @@ namespace NetworkLayer.Comm
             using (var client = new TcpClient(host, port))
             using (var stream = client.GetStream())
             {
-                var data = Encoding.UTF8.GetBytes(Command + "\n" + Payload);
+                var data = Encoding.UTF8.GetBytes(Command + "\n" + NoProfil + "\n" + Payload);
                 stream.Write(data, 0, data.Length);
                 client.Client.Shutdown(SocketShutdown.Send);
                 using (var reader = new StreamReader(stream, Encoding.UTF8))
@@ -43,9 +49,8 @@ namespace NetworkLayer.Comm
 
         internal static VNWPacket Read(Stream stream)
         {
-            var text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-            var end = text.IndexOf('\n');
-            return end < 0 ? new VNWPacket(text, "") : new VNWPacket(text.Substring(0, end), text.Substring(end + 1));
+            var lines = new StreamReader(stream, Encoding.UTF8).ReadToEnd().Split(new[] { '\n' }, 3);
+            return new VNWPacket(lines[0], lines.Length > 2 ? lines[2] : "") { NoProfil = lines.Length > 1 ? lines[1] : "" };
         }
     }
 }
