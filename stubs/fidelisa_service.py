@@ -18,7 +18,6 @@
 #   openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 \
 #       -addext subjectAltName=IP:127.0.0.1 -keyout key.pem -out cert.pem -days 30
 # Then point FidelisaHost at 127.0.0.1:8443 (the client always uses https).
-# `python3 stubs/fidelisa_service.py --self-check` only checks the signature test vectors.
 
 import argparse, base64, hashlib, hmac, json, math, re, ssl, sys, threading, time, uuid
 import urllib.parse
@@ -47,11 +46,6 @@ def sign(text, secret):
     data = base64.b64encode(text.encode("ascii"))
     digest = hmac.new(secret.encode("ascii"), data, hashlib.sha1).hexdigest()
     return base64.b64encode(digest.encode("ascii")).decode("ascii")
-
-
-def self_check():
-    assert sign("p42", "k") == "OTBkNGZkMDU2YjMwYWJjM2Y0MTc1MTgwMzBmZTQ0MzI5MzA5MWM0MA=="
-    assert sign("prov24866858", "provkey") == "MGU0ZDdiNjE1MGM1M2M2NGZlM2M4OTlkY2FmZGUwMDI2MTg4ODI2Zg=="
 
 
 def compact(obj):
@@ -362,21 +356,13 @@ def main():
     parser = argparse.ArgumentParser(description="Local stand-in for the loyalty service")
     parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--port", type=int, default=8443)
-    parser.add_argument("--provider")
-    parser.add_argument("--provider-key")
-    parser.add_argument("--cert")
-    parser.add_argument("--key")
+    parser.add_argument("--provider", required=True)
+    parser.add_argument("--provider-key", required=True)
+    parser.add_argument("--cert", required=True)
+    parser.add_argument("--key", required=True)
     parser.add_argument("--card-title", default="Carte Fidélité")
     parser.add_argument("--gain-points", type=int, default=100)
-    parser.add_argument("--self-check", action="store_true", help="check signatures and exit")
     ARGS = parser.parse_args()
-    self_check()
-    if ARGS.self_check:
-        print("self-check ok")
-        return
-    for name in ("provider", "provider_key", "cert", "key"):
-        if getattr(ARGS, name) is None:
-            parser.error("--%s is required" % name.replace("_", "-"))
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.minimum_version = ssl.TLSVersion.TLSv1_2
     context.load_cert_chain(ARGS.cert, ARGS.key)

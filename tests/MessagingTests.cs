@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using norroZo.IMail;
-using PlugIns;
 using RepGestionBase;
 using RepGestionBase.Utilitaire.IMessage;
 using Xunit;
@@ -23,7 +22,6 @@ namespace Backend.Tests
         {
             var settings = Path.Combine(_Folder, "..", "backend-" + _Mark + ".xml");
             File.WriteAllText(settings, File.ReadAllText(Path.Combine(TestSite.Root, "Backend", "backend.xml")).Replace("/tmp/backend-zone", _Config.ZonePath));
-            Assert.True(PluginManager.DefaultManager.Params["REMOTE_CONFIGURATION"].DefaultValue is true);
             using (var service = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(TestSite.Root, "Backend", "bin", "Debug", "net48", "Backend.exe") + "\" \"" + settings + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 try

@@ -33,7 +33,7 @@ namespace Backend.Tests
             library.Elements.Add("quantite", new EMSQLElement("quantite", "vente.quantite", ElementFieldType.ENTIER));
             library.Elements.Add("libelle_taille", new EMSQLElement("libelle_taille", "libtaille.libelle", ElementFieldType.TEXTE));
             library.Elements.Add(Taille, new EMSQLElement(Taille, "libtaille.ordre", ElementFieldType.ENTIER));
-            library.LibQueries.Add("tailles", new EMLibQuery("tailles", "SELECT libelle, ordre, libelle FROM libtaille"));
+            library.LibQueries.Add("tailles", new EMLibQuery() { SQLQuery = "SELECT libelle, ordre, libelle FROM libtaille" });
             return library;
         }
 

@@ -128,7 +128,7 @@ namespace RepGestionBase
 
         public NoReturns SendToReplicateur(RepJob job)
         {
-            return SendToReplicateur(job.Instructions, job.Priority, job.JobType);
+            return SendToReplicateur(job.Instructions, RepPriorities.Asap, JobTypes.Object);
         }
 
         public NoReturns SendToReplicateur(Instruction instruction, RepPriorities priority, JobTypes jobType)

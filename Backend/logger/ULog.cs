@@ -5,14 +5,12 @@ using System.IO;
 namespace logger
 {
     /// <summary>
-    /// A log stream: dated lines written to its text outputs, or kept in a file, and passed on to
-    /// a parent log. It counts its entries, errors and warnings. Debug lines are written only in
-    /// debug mode.
+    /// A log stream: dated lines written to its text outputs, or kept in a file. It counts its
+    /// entries, errors and warnings. Debug lines are written only in debug mode.
     /// </summary>
     public class ULog
     {
         private readonly TextWriter[] _Outputs;
-        private readonly ULog _Parent;
         private readonly object _Lock = new object();
 
         public ULog(params TextWriter[] outputs)
@@ -21,11 +19,10 @@ namespace logger
         }
 
         /// <param name="path">the file the log is kept in; null for none</param>
-        public ULog(string path, ULog parent)
+        public ULog(string path)
         {
             _Outputs = new TextWriter[0];
             Path = path;
-            _Parent = parent;
         }
 
         public string Path { get; }
@@ -60,7 +57,6 @@ namespace logger
                 if (Path != null)
                     File.AppendAllText(Path, line + Environment.NewLine);
             }
-            _Parent?.Write(level, text);
         }
     }
 }

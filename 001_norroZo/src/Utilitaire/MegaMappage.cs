@@ -346,7 +346,7 @@ namespace norroZo.Utilitaire
                 {
                     string raz;
                     long raz2;
-                    _CacheOut2In.TryRemove(no_externe ?? Interne2Externe(ctx, no_interne) ?? "", out raz2);
+                    _CacheOut2In.TryRemove(Interne2Externe(ctx, no_interne) ?? no_externe ?? "", out raz2);
                     _CacheIn2Out.TryRemove(no_interne != 0 ? no_interne : raz2, out raz);
                 }
 

@@ -5,14 +5,6 @@ namespace ManagedReports.Elements
     /// </summary>
     public class EMLibQuery
     {
-        public EMLibQuery(string uid, string sqlQuery)
-        {
-            UID = uid;
-            SQLQuery = sqlQuery;
-        }
-
-        public string UID { get; }
-
-        public string SQLQuery { get; }
+        public string SQLQuery { get; set; }
     }
 }

@@ -42,7 +42,7 @@ namespace NetworkLayer.Utilitaires
                     name = name.Replace(c, '_');
                 path = Path.Combine(LogFolder, string.Format("{0}-{1:yyyyMMdd-HHmmss}.log", name, DateTime.Now));
             }
-            return new ULog(path, parent) { DebugMode = debugMode };
+            return new ULog(path) { DebugMode = debugMode };
         }
 
         /// <summary>

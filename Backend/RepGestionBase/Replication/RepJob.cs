@@ -1,7 +1,7 @@
 namespace RepGestionBase.Replication
 {
     /// <summary>
-    /// A job of the replicator: its instructions, its priority and its kind.
+    /// A job of the replicator: its instructions.
     /// </summary>
     public class RepJob
     {
@@ -11,10 +11,6 @@ namespace RepGestionBase.Replication
         }
 
         public Instructions Instructions { get; } = new Instructions();
-
-        public RepCommon.Constantes.RepPriorities Priority { get; set; } = RepCommon.Constantes.RepPriorities.Asap;
-
-        public RepCommon.Constantes.JobTypes JobType { get; set; } = RepCommon.Constantes.JobTypes.Object;
 
         /// <summary>
         /// Where an operation applies: on this site's database.

@@ -1,18 +1,10 @@
-using IOLicence;
-
 namespace TemplateObjet.ParamsControl
 {
     /// <summary>
-    /// The values of a user's settings, and who the user is.
+    /// The values of a user's settings.
     /// </summary>
     public interface IParamsValues
     {
         LocalComportement LocalComportement { get; }
-
-        string No_Profil { get; }
-
-        string Username { get; }
-
-        Licence Licence { get; }
     }
 }

@@ -13,14 +13,5 @@ namespace TemplateObjet.ParamsControl
         {
             _Params[param.Key] = param;
         }
-
-        public Param this[string key]
-        {
-            get
-            {
-                Param param;
-                return _Params.TryGetValue(key, out param) ? param : null;
-            }
-        }
     }
 }

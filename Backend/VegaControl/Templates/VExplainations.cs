@@ -1,12 +1,9 @@
-using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace VegaControl.Templates
 {
     /// <summary>
-    /// An explanation shown in a window: a label of fixed width whose text wraps over its lines;
-    /// it grows downwards when its text needs more lines than its height holds.
+    /// An explanation shown in a window: a label of fixed width whose text wraps over its lines.
     /// </summary>
     public class VExplainations : Label
     {
@@ -15,27 +12,5 @@ namespace VegaControl.Templates
         /// the colours set always stay.
         /// </summary>
         public bool ColorFix { get; set; }
-
-        protected override void OnTextChanged(EventArgs e)
-        {
-            base.OnTextChanged(e);
-            FitHeight();
-        }
-
-        protected override void OnFontChanged(EventArgs e)
-        {
-            base.OnFontChanged(e);
-            FitHeight();
-        }
-
-        private void FitHeight()
-        {
-            if (AutoSize || Width <= 0 || string.IsNullOrEmpty(Text))
-            {
-                return;
-            }
-            var needed = TextRenderer.MeasureText(Text, Font, new Size(Width - Padding.Horizontal, int.MaxValue), TextFormatFlags.WordBreak);
-            Height = Math.Max(Height, needed.Height + Padding.Vertical);
-        }
     }
 }
