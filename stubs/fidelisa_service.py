@@ -141,26 +141,11 @@ def apply_correction(body):
     return body
 
 
-def parse_notification(raw):
-    """Three forms; the list form is not valid JSON ({"a","b"} instead of ["a","b"])."""
-    try:
-        body = json.loads(raw)
-        if isinstance(body, dict) and "alert" in body:
-            if isinstance(body.get("customers"), dict):     # an empty list: "customers" : {}
-                body["customers"] = list(body["customers"])
-            return {k: body[k] for k in ("customers", "customer", "program", "alert") if k in body}
-    except ValueError:
-        pass
-    alert = re.search(r'"alert"\s*:\s*"(.*)"\s*}\s*$', raw, re.S)
-    if alert is None:
+def parse_notification(body):
+    """One customer, a list of customers or a program, and the alert."""
+    if "alert" not in body:
         raise Fail(400, "bad notification body")
-    listed = re.search(r'"customers"\s*:\s*\{(.*?)\}', raw, re.S)
-    if listed:
-        return {"customers": re.findall(r'"([^"]*)"', listed.group(1)), "alert": alert.group(1)}
-    one = re.search(r'"(customer|program)"\s*:\s*"([^"]*)"', raw)
-    if one is None:
-        raise Fail(400, "bad notification body")
-    return {one.group(1): one.group(2), "alert": alert.group(1)}
+    return {k: body[k] for k in ("customers", "customer", "program", "alert") if k in body}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -248,16 +233,15 @@ class Handler(BaseHTTPRequestHandler):
                                 "title": "Boutique " + email, "user_email": email}
             return 200, SHOPS[email]
         body = {}
-        if method in ("POST", "PUT") and p != ["notifications"]:
+        if method in ("POST", "PUT"):
             try:
                 body = self.json_body(raw)
             except Fail:
                 body = None     # answered with 400, but only after the authentication
-        expire = method == "POST" and p == ["customers"] and body is not None \
-            and "customer" not in body and "id" in body
-        self.check_auth(not expire)
+        self.check_auth(True)
         if body is None:
             self.json_body(raw)
+        expire = method == "POST" and p == ["customers"] and "customer" not in body and "id" in body
         if expire:
             cid = str(body["id"])
             get_customer(cid)
@@ -329,7 +313,7 @@ class Handler(BaseHTTPRequestHandler):
         if method == "POST" and p == ["corrections"]:
             return 200, apply_correction(body)
         if method == "POST" and p == ["notifications"]:
-            NOTIFICATIONS.append(dict(parse_notification(raw), at=now()))
+            NOTIFICATIONS.append(dict(parse_notification(body), at=now()))
             return 200, {}
         raise Fail(404, "not found")
 

@@ -68,8 +68,8 @@ namespace Backend.Tests
         }
 
         [Theory]
-        [InlineData(true, 3)]
-        [InlineData(false, 2)]
+        [InlineData(true, 4)]
+        [InlineData(false, 3)]
         public void ANewReplicatorGetsItsTasks(bool master, int tasks)
         {
             _Client.SendToReplicateur(CronTache.CreateCronTaskForNewRep("1", "alice@example.test", master), RepPriorities.Asap, JobTypes.Object);

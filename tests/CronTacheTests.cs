@@ -85,13 +85,13 @@ namespace Backend.Tests
             return names.Select(n => { var path = Path.Combine(folder, Guid.NewGuid().ToString("N")); File.WriteAllText(path, n + _Mark); return path; }).ToArray();
         }
 
-        private void SendFiles(string url, string recipients, bool zip, bool tmpCsv = false)
+        private void SendFiles(string url, string recipients, bool zip, bool tmpCsv = false, string[] files = null, string[] names = null)
         {
             var task = new CronTache() { TmpCSV = tmpCsv };
             int progress = 0;
             task.UploadProgress += (t, args) => progress = Math.Max(progress, args.PercentProgress);
             using (var ctx = Service())
-                task.SendFiles(ctx, VNWURL.FromString(url), recipients, "", recipients, "Résultats " + _Mark, "<p>résultats</p>", Results("export.csv", "bilan.txt"), new[] { "export.csv", "bilan.txt" }, true, zip);
+                task.SendFiles(ctx, VNWURL.FromString(url), recipients, "", recipients, "Résultats " + _Mark, "<p>résultats</p>", files ?? Results("export.csv", "bilan.txt"), names ?? new[] { "export.csv", "bilan.txt" }, true, zip);
             if (url.Contains("ftp"))
                 Assert.Equal(50, progress);
         }
@@ -102,6 +102,12 @@ namespace Backend.Tests
             SendFiles("file://" + _Folder, "", true);
             Assert.Equal(new[] { "bilan.zip", "export.zip" }, Directory.GetFiles(_Folder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(Path.Combine(_Folder, "resultats")));
+
+            // A result already under its final name, and two names alike up to their first dot.
+            var files = Results("2026", "2025");
+            File.Move(files[0], files[0] = Path.Combine(_Folder, "resultats", "ventes.2026.csv"));
+            SendFiles("file://" + _Folder, "", true, false, files, new[] { "ventes.2026.csv", "ventes.2025.csv" });
+            Assert.Equal(new[] { "bilan.zip", "export.zip", "ventes.2025.zip", "ventes.2026.zip" }, Directory.GetFiles(_Folder).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]
@@ -127,11 +133,13 @@ namespace Backend.Tests
             SendFiles("imsg://profils", "1;2", false);
             Assert.Equal(4, TestSite.Scalar("SELECT COUNT(*) FROM imessage AS m JOIN imessage_profil USING (no_imessage) JOIN piece_jointe_imessage USING (no_imessage) WHERE m.sujet = @p0", "Résultats " + _Mark));
 
-            SendFiles("email://robot", "alice@example.test;bruno@example.test", true);
+            var files = Results("export.csv", "bilan.txt");
+            files[1] = "";
+            SendFiles("email://robot", "alice@example.test;bruno@example.test", true, false, files);
             Round();
             var mail = Assert.Single(Mails());
             Assert.Contains("filename=export.zip", mail);
-            Assert.Contains("filename=bilan.zip", mail);
+            Assert.DoesNotContain("bilan", mail);
         }
     }
 }

@@ -80,6 +80,10 @@ namespace Backend.Tests
             var corrections = ((object[])State()["corrections"]).Cast<Dictionary<string, object>>().Where(c => (string)c["customer_id"] == customer.uuid).Select(c => c["points"]);
             Assert.Equal(new object[] { 100, 20 }, corrections);
             Assert.Equal("Bon de réduction", api.GetGains(_Ctx, 1).Gain.Single().title);
+            Assert.Empty(api.GetGains(_Ctx, 2).Gain);
+
+            api.SetDateExpiredCards(customer.uuid, new DateTime(2027, 3, 5));
+            Assert.Equal(new object[] { "2027-3-5", 0 }, new[] { Item("cards", customer.uuid)["expired_at"], Item("cards", customer.uuid)["points"] });
         }
 
         [Fact]
@@ -88,9 +92,12 @@ namespace Backend.Tests
             var api = new FidelisaApi(_Ctx, false);
             api.PostClient(_Ctx, 1);
             var cles = api.GetListCacheMailing(_Ctx, 1);
-            api.SetNotifications(cles, "Soldes " + _Shop);
-            var notification = ((object[])State()["notifications"]).Cast<Dictionary<string, object>>().Single(n => (string)n["alert"] == "Soldes " + _Shop);
-            Assert.Equal(cles.ToArray(), ((object[])notification["customers"]).Cast<string>().ToArray());
+            var alert = "Soldes \"-30 %\" C:\\ " + _Shop;
+            api.SetNotifications(cles, alert);
+            api.SetNotifications(cles.Single(), alert);
+            var notifications = ((object[])State()["notifications"]).Cast<Dictionary<string, object>>().Where(n => (string)n["alert"] == alert).ToArray();
+            Assert.Equal(cles.ToArray(), ((object[])notifications[0]["customers"]).Cast<string>().ToArray());
+            Assert.Equal(cles.Single(), notifications[1]["customer"]);
         }
 
         [Fact]

@@ -77,6 +77,9 @@ namespace Backend.Tests
             category.ChangeMode(_Ctx, MegaMappageMode.Cached);
             Assert.Equal("D", Lookups(category)[3]);
             Assert.Equal(4, category.MapCacheCount);
+            category.Set(_Ctx, 4, "E");
+            Assert.Equal(new[] { "E", "0" }, new[] { Lookups(category)[3], Lookups(category)[7] });
+            category.Set(_Ctx, 4, "D");
 
             category.ChangeMode(_Ctx, MegaMappageMode.Direct);
             Assert.Equal(0, category.MapCacheCount);

@@ -36,7 +36,7 @@ namespace Backend.Tests
         {
             Assert.Equal("jean@example.test", UMessageMAIL.ExtractEmail("Jean Dupont <Jean@Example.test>"));
             Assert.Equal("Jean Dupont ", UMessageMAIL.ExtractName("Jean Dupont <Jean@Example.test>"));
-            Assert.Equal("jean@example.test ", UMessageMAIL.ExtractEmail("jean@example.test (Jean)"));
+            Assert.Equal("jean@example.test", UMessageMAIL.ExtractEmail("jean@example.test (Jean)"));
             Assert.Equal("Jean", UMessageMAIL.ExtractName("jean@example.test (Jean)"));
             Assert.Null(UMessageMAIL.GetMailAddress("pas une adresse"));
             Assert.True(UMessageMAIL.IsMail("a@b.fr; c@d.fr;"));

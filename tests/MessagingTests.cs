@@ -68,12 +68,12 @@ namespace Backend.Tests
         [Fact]
         public void AMailWithBothAttachmentsGoesThroughTheSmtpServerAndTheSentCopyIsKept()
         {
-            Message("alice@example.test", "Bruno <bruno@example.test>").Send(_Client);
+            Message("alice@example.test", "Bruno <bruno@example.test>", "carole@example.test (Carole)").Send(_Client);
             Round();
 
             var mail = Assert.Single(Mails());
             Assert.Contains("From: \"alice\" <alice@example.test>", mail);
-            Assert.Contains("X-RcptTo: alice@example.test, bruno@example.test", mail);
+            Assert.Contains("X-RcptTo: alice@example.test, bruno@example.test, carole@example.test", mail);
             Assert.Contains("filename=rapport.txt", mail);
             Assert.Contains("filename=notes.txt", mail);
             Assert.Equal(1, TestSite.Scalar("SELECT COUNT(*) FROM imessage WHERE envoye AND sujet = @p0", "Rapport " + _Mark));

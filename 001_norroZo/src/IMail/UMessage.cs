@@ -70,7 +70,7 @@ namespace norroZo.IMail
 
 		public static bool RegisterProcessingHandler(UMessageProcessor msgProcess, bool force = false)
 		{
-			return UMessageModele.RegisterScheme(msgProcess, true);
+			return UMessageModele.RegisterScheme(msgProcess, force);
 		}
 
         private string GetProcessDefaultScheme()
@@ -304,8 +304,8 @@ namespace norroZo.IMail
 				if (zipMethod == UMessageAttachmentZipMethod.Zip)
 				{
                     // The zip is written to a new temp file that the zip attachment then refers
-                    // to; the original data file is deleted only if DeleteAfterSent is set, even
-                    // when zipping fails.
+                    // to, or deleted when zipping fails; the original data file is deleted only
+                    // if DeleteAfterSent is set, even when zipping fails.
                     string tmpName = Path.GetTempFileName();
 					try
 					{
@@ -318,6 +318,11 @@ namespace norroZo.IMail
                         }
 						
 						_Attachments.Add(UMessageAttachment.CreateFromFile(tmpName, attachment.Name + ".zip", "application/zip", true));
+					}
+					catch
+					{
+						File.Delete(tmpName);
+						throw;
 					}
 					finally
 					{
@@ -895,14 +900,15 @@ namespace norroZo.IMail
 
 		public static string ConvertHtmlMsg(string message)
 		{
-			// Every tag, including <br> and </p>, is removed, and entities are decoded afterwards.
+			// <br>, <br/> and </p> become line breaks, every other tag is removed, and entities are
+			// decoded afterwards.
 			Regex lf2br = new Regex(@"(\<[^\>]+\>)", RegexOptions.Compiled);
 			message = lf2br.Replace(message, new MatchEvaluator(
 				delegate(Match match)
 				{
 					string val = match.Groups[0].Value;
 					if (val == "<br>" || val == "<br/>" || val == "</p>")
-						return (string.Empty);
+						return (Environment.NewLine);
 					return (string.Empty);
 				}));
 

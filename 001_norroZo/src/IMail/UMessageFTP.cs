@@ -72,10 +72,11 @@ namespace norroZo.IMail
                             workingTraitment.Logs.DoStep("({0}%)", args.PercentProgress);
                         };
                         c.URL = distURL;
-                        c.Login(workingTraitment);
 
                         try
                         {
+                            c.Login(workingTraitment);
+
                             workingTraitment.Logs.DoStep("uploading");
                             foreach (UMessageAttachment attach in msg.Attachements)
                             {
@@ -104,8 +105,8 @@ namespace norroZo.IMail
                         }
                         finally
                         {
-                            // The connection is closed even when an upload fails. The failure then
-                            // reaches the outer catch.
+                            // The connection is closed even when the login or an upload fails. The
+                            // failure then reaches the outer catch.
                             c.Close();
                         }
                     }

@@ -84,7 +84,7 @@ namespace norroZo.IMail
                     matches = _MailAnalyzerParenthesis.Matches(recipient);
                     if (matches.Count > 0)
                         foreach (Match m in matches)
-                            return m.Groups["mail"].Value.ToLower();
+                            return m.Groups["mail"].Value.Trim().ToLower();
                 }
             }
 
@@ -164,93 +164,102 @@ namespace norroZo.IMail
                 }
 
                 int trials = 3;
-                try
+                while (true)
                 {
                     // The completion handler stores the error and signals the waiter. The polling
                     // loop below rethrows that error on this thread.
                     EventWaitHandle waiter = new EventWaitHandle(false, EventResetMode.AutoReset);
 
                     System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(rmtConfig.SmtpHost, rmtConfig.SmtpPort);
-                    smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
+                    try
+                    {
+                        smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-                    smtp.EnableSsl = daemon.Config.RemoteConfiguration.SmtpSSL;
+                        smtp.EnableSsl = daemon.Config.RemoteConfiguration.SmtpSSL;
 
-                    if (daemon.Config.RemoteConfiguration.SmtpUser != "" || daemon.Config.RemoteConfiguration.SmtpPassword != "")
-                        smtp.Credentials = new System.Net.NetworkCredential(rmtConfig.SmtpUser, rmtConfig.SmtpPassword);
+                        if (daemon.Config.RemoteConfiguration.SmtpUser != "" || daemon.Config.RemoteConfiguration.SmtpPassword != "")
+                            smtp.Credentials = new System.Net.NetworkCredential(rmtConfig.SmtpUser, rmtConfig.SmtpPassword);
 
-                    Exception err = null;
-                    smtp.SendCompleted += delegate(object sender, AsyncCompletedEventArgs e)
+                        Exception err = null;
+                        smtp.SendCompleted += delegate(object sender, AsyncCompletedEventArgs e)
+                            {
+                                try
+                                {
+                                    err = e.Error;
+                                    waiter.Set();
+                                }
+                                catch (Exception)
+                                {
+                                }
+                            };
+
+                        traitment.Logs.DoStep("envoi");
+                        smtp.SendAsync(msg, null);
+
+                        var time = 0;
+                        // Polls every 500 ms. 5 * 60 * 1000 = 300000 ms, so the send gives up after
+                        // about 600 polls.
+                        while (!waiter.WaitOne(500, false))
                         {
                             try
                             {
-                                err = e.Error;
-                                waiter.Set();
+                                traitment.CancelCheck();
+
+                                time += 500;
+                                if (err != null)
+                                    throw err;
+
+                                if (time > 5 * 60 * 1000)
+                                    throw new TimeoutException();
                             }
-                            catch (Exception)
+                            catch (Exception e) when (e is CancelException || e is TimeoutException)
                             {
+                                // On cancellation or timeout the pending SMTP send is aborted before
+                                // the error is rethrown.
+                                smtp.SendAsyncCancel();
+                                throw;
                             }
-                        };
-
-                    traitment.Logs.DoStep("envoi");
-                    smtp.SendAsync(msg, null);
-
-                    var time = 0;
-                    // Polls every 500 ms. 5 * 60 * 1000 = 300000 ms, so the send gives up after
-                    // about 600 polls.
-                    while (!waiter.WaitOne(500, false))
-                    {
-                        try
-                        {
-                            traitment.CancelCheck();
-
-                            time += 500;
-                            if (err != null)
-                                throw err;
-
-                            if (time > 5 * 60 * 1000)
-                                throw new TimeoutException();
                         }
-                        catch (CancelException)
+
+                        // The handler can signal and set err between polls, so the error is checked
+                        // again after the wait ends.
+                        if (err != null)
+                            throw err;
+                        break;
+                    }
+                    catch (IOException e)
+                    {
+                        if (trials > 0)
                         {
-                            // On cancellation the pending SMTP send is aborted before the cancel
-                            // is rethrown.
-                            smtp.SendAsyncCancel();
+                            traitment.Logs.Warning(e, "Erreur de communication avec la passerelle mail, réessai");
+                            trials--;
+                        }
+                        else
                             throw;
+                    }
+                    catch (SmtpException e)
+                    {
+                        // Name-resolution, connection and timeout failures are turned into messages
+                        // that name the gateway host and port. Other SMTP errors are rethrown
+                        // unchanged.
+                        System.Net.WebException webException = e.InnerException as System.Net.WebException;
+                        if (webException != null)
+                        {
+                            if (webException.Status == System.Net.WebExceptionStatus.NameResolutionFailure)
+                                throw new Exception(LoadPack.StringFormat("L'hôte de passerelle mail {0} est inconnu", rmtConfig.SmtpHost));
+                            else if (webException.Status == System.Net.WebExceptionStatus.ConnectFailure)
+                                throw new Exception(LoadPack.StringFormat("Erreur de connexion avec la passerelle mail {0}:{1}", rmtConfig.SmtpHost, rmtConfig.SmtpPort));
+                            else if (webException.Status == System.Net.WebExceptionStatus.Timeout)
+                                throw new Exception(LoadPack.StringFormat("La passerelle mail {0}:{1} ne répond pas", rmtConfig.SmtpHost, rmtConfig.SmtpPort));
                         }
-                    }
 
-                    // The handler can signal and set err between polls, so the error is checked
-                    // again after the wait ends.
-                    if (err != null)
-                        throw err;
-                }
-                catch (IOException e)
-                {
-                    if (trials > 0)
-                    {
-                        traitment.Logs.Warning(e, "Erreur de communication avec la passerelle mail, réessai");
-                        trials--;
-                    }
-                    else
                         throw;
-                }
-                catch (SmtpException e)
-                {
-                    // Name-resolution, connection and timeout failures are turned into messages
-                    // that name the gateway host and port. Other SMTP errors are rethrown
-                    // unchanged.
-                    System.Net.WebException webException = e.InnerException as System.Net.WebException;
-                    if (webException != null)
-                    {
-                        if (webException.Status == System.Net.WebExceptionStatus.NameResolutionFailure)
-                            throw new Exception(LoadPack.StringFormat("L'hôte de passerelle mail {0} est inconnu", rmtConfig.SmtpHost));
-                        else if (webException.Status == System.Net.WebExceptionStatus.ConnectFailure)
-                            throw new Exception(LoadPack.StringFormat("Erreur de connexion avec la passerelle mail {0}:{1}", rmtConfig.SmtpHost, rmtConfig.SmtpPort));
-                        else if (webException.Status == System.Net.WebExceptionStatus.Timeout)
-                            throw new Exception(LoadPack.StringFormat("La passerelle mail {0}:{1} ne répond pas", rmtConfig.SmtpHost, rmtConfig.SmtpPort));
                     }
-
-                    throw;
+                    finally
+                    {
+                        smtp.Dispose();
+                        waiter.Dispose();
+                    }
                 }
             }
         }
@@ -421,8 +430,8 @@ namespace norroZo.IMail
 
                             mai.IsBodyHtml = true;
                             mai.Subject = msg.Subject;
-                            mai.SubjectEncoding = System.Text.Encoding.UTF8;
-                            mai.BodyEncoding = System.Text.Encoding.UTF8;
+                            mai.SubjectEncoding = enc;
+                            mai.BodyEncoding = enc;
 
                             mai.Headers.Add("X-Sender", "Polaris [" + LoadPack.ProductVersion.ToString() + "] " + parentDaemon.Licence.LicenceID + " // NUR " + parentDaemon.Environment.NUR);
 
@@ -436,7 +445,8 @@ namespace norroZo.IMail
                             {
                                 string recstr = Recipients.Dequeue();
                                 currentPackRecipients.Add(recstr);
-                                mai.To.Add(GetMailAddress(recstr.Replace("mail://", "")));
+                                if (CleanRecipient(recstr) != "")
+                                    mai.To.Add(GetMailAddress(CleanRecipient(recstr)));
                             }
 
                             foreach (UMessageAttachment attachment in msg.Attachements)

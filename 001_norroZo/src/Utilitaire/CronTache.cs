@@ -76,11 +76,12 @@ namespace norroZo.Utilitaire
                             FileInfo finfo = new FileInfo(ResultsFiles[i]);
 
                             // The file is first renamed to its final name beside the original, so
-                            // the zip entry and the file on disk share that name.
+                            // the zip entry and the file on disk share that name; a file that
+                            // already has it stays as it is.
                             string path_orig = finfo.DirectoryName + "\\" + ResultsFinalNames[i];
 
                             // choix du fichier temporaire	
-                            while (true)
+                            while (finfo.Name != ResultsFinalNames[i])
                             {
                                 try
                                 {
@@ -99,12 +100,11 @@ namespace norroZo.Utilitaire
 
                             string NewEndName;
 
-                            // Everything from the first dot on is replaced, e.g. "export.2024.csv"
-                            // becomes "export.zip", so two results sharing the part before the
-                            // first dot end up in the same zip path.
+                            // The extension is replaced, e.g. "export.2024.csv" becomes
+                            // "export.2024.zip".
                             if (nfinfo.Name.IndexOf('.') >= 0)
                             {
-                                NewEndName = nfinfo.Name.Substring(0, nfinfo.Name.IndexOf('.')) + ".zip";
+                                NewEndName = nfinfo.Name.Substring(0, nfinfo.Name.LastIndexOf('.')) + ".zip";
                             }
                             else
                             {
@@ -222,11 +222,11 @@ namespace norroZo.Utilitaire
                         // on ajoute les pieces jointes
                         if (ResultsFiles != null)
                         {
-                            // Unlike the other cases, empty slots are not skipped here, so an
-                            // empty path reaches CreateFromFile.
+                            // Empty slots are skipped, as in the other cases.
                             for (int i = 0; i < ResultsFiles.Length; i++)
                             {
-                                mess.AddAttachment(UMessageAttachment.CreateFromFile(ResultsFiles[i],ResultsFinalNames[i], null, false));
+                                if (ResultsFiles[i] != "")
+                                    mess.AddAttachment(UMessageAttachment.CreateFromFile(ResultsFiles[i],ResultsFinalNames[i], null, false));
                             }
                         }                            
                         
@@ -270,7 +270,6 @@ namespace norroZo.Utilitaire
             FtpClient Client = new FtpClient(ctx.Daemon.Config.Proxy);
             Client.TmpCSV = this.TmpCSV;
             Client.URL = UploadURL;
-            Client.Login(ctx.ProgressTraitment);
 
             // on charge le progression des fichiers
             if (UploadProgress != null)
@@ -290,27 +289,29 @@ namespace norroZo.Utilitaire
                     };
             }
 
-            // evite d'envoyer la progression au client avant le connect
-            ctx.ProgressTraitment.CancelCheck();
-
             try
             {
+                Client.Login(ctx.ProgressTraitment);
+
+                // evite d'envoyer la progression au client avant le connect
+                ctx.ProgressTraitment.CancelCheck();
+
                 // on envoi les fichiers en ftp
                 for (int i = 0; i < ResultsFiles.Length; i++)
                 {
                     if (ResultsFiles[i] != "")
                     {
                         // The remote file is deleted before the upload; a failure, such as the
-                        // file not being there, is ignored.
+                        // file not being there, is ignored, but not a cancel.
                         try
                         {
                             Client.DeleteRemoteFile(
                                                     ctx.ProgressTraitment,
                                                     ResultsFinalNames[i]
                                                     );
-                            ctx.ProgressTraitment.CancelCheck();
                         }
                         catch { };
+                        ctx.ProgressTraitment.CancelCheck();
 
                         Client.Upload(
                             ctx.ProgressTraitment,
@@ -323,7 +324,8 @@ namespace norroZo.Utilitaire
             }
             finally
             {
-                // The connection is always closed, even when an upload fails or is cancelled.
+                // The connection is always closed, even when the login or an upload fails or is
+                // cancelled.
                 Client.Close();
             }
         }
@@ -456,6 +458,7 @@ namespace norroZo.Utilitaire
             cron.SetDateString("0", "22", "*", "*", "*", "*");
             cron.NoProfil = No_Profil;
             cron.Libelle = LoadPack.Translate("Remise en exploitation des opérations râtées");
+            instrs.Add(cron.InstructionSave());
 
             // maintenance automatique chaque fin de semaine le lundi matin à 7h
             cron = new CronTache();
@@ -1002,11 +1005,11 @@ namespace norroZo.Utilitaire
                     }
                 }
 
-                // For tasks using the modern log, the log's errors or warnings replace the error
-                // flag, even one set by the code above.
+                // For tasks using the modern log, the log's errors or warnings also set the error
+                // flag; one set by the code above stays.
                 if (this.ModernLog && Log != null)
                 {
-                    OutArgs.IsError = Log.HasErrors || Log.HasWarning;
+                    OutArgs.IsError = OutArgs.IsError || Log.HasErrors || Log.HasWarning;
                 }
 
                 if (SendReportTo != null && SendReportTo != "")

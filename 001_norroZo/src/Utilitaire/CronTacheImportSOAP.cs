@@ -105,8 +105,7 @@ namespace norroZo.Utilitaire
                             catch (Exception ex)
                             {
                                 OnDecapsulateSOAPError(ex);
-                                // Rethrowing with "throw ex" resets the stack trace to this line.
-                                throw ex;
+                                throw;
                             }
                             
                             // The mail is deleted only after ProcessSOAP returns; a mail that

@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Net;
 using System.IO;
 using System.Security.Cryptography;
+using System.Web;
 using TemplateObjet.ParamsControl;
 using RepGestionBase;
 using RepGestionBase.Replication;
@@ -674,7 +675,7 @@ namespace norroZo.Utilitaire
 
             request.Method = "POST";
 
-            MakeHeadersRequest(request);
+            MakeHeadersRequest(request, true);
             request.ContentType = "application/json; charset=utf-8";
 
             MemoryStream ms = new MemoryStream();
@@ -824,9 +825,8 @@ namespace norroZo.Utilitaire
             request.ContentType = "application/json; charset=utf-8";
 
 
-            // The message is inserted into the JSON text without escaping, so quotes or
-            // backslashes in it change the body.
-            string jsonString = string.Format("{{ \"customer\" : \"{0}\",  \"alert\" : \"{1}\" }}", customer_id, message);
+            // The message is escaped as a JSON string.
+            string jsonString = string.Format("{{ \"customer\" : \"{0}\",  \"alert\" : \"{1}\" }}", customer_id, HttpUtility.JavaScriptStringEncode(message));
 
             StreamWriter sw = new StreamWriter(request.GetRequestStream());
 
@@ -850,7 +850,7 @@ namespace norroZo.Utilitaire
 
 
 
-            string jsonString = string.Format("{{ \"program\" : \"{0}\",  \"alert\" : \"{1}\" }}", program, message);
+            string jsonString = string.Format("{{ \"program\" : \"{0}\",  \"alert\" : \"{1}\" }}", program, HttpUtility.JavaScriptStringEncode(message));
 
             StreamWriter sw = new StreamWriter(request.GetRequestStream());
 
@@ -866,7 +866,7 @@ namespace norroZo.Utilitaire
 
         /// <summary>
         /// Writes one message for several customers. The identifiers go one per line, separated by
-        /// commas. With an empty list the "customers" braces hold nothing.
+        /// commas, in a JSON array. With an empty list the array holds nothing.
         /// </summary>
         public void SetNotifications(List<string> ensemble, string message)
         {
@@ -878,7 +878,7 @@ namespace norroZo.Utilitaire
             StringBuilder sb = new StringBuilder();
 
             sb.AppendLine("{");
-            sb.AppendLine("\"customers\" : {");
+            sb.AppendLine("\"customers\" : [");
 
             int numItems = 0;
             foreach(string str in ensemble)
@@ -893,9 +893,9 @@ namespace norroZo.Utilitaire
                 numItems++;
             }
             sb.AppendLine("");
-            sb.AppendLine("},");
+            sb.AppendLine("],");
 
-            sb.AppendFormat(" \"alert\" : \"{0}\" ",message);
+            sb.AppendFormat(" \"alert\" : \"{0}\" ", HttpUtility.JavaScriptStringEncode(message));
             sb.AppendLine(" }");
 
 
@@ -949,8 +949,8 @@ namespace norroZo.Utilitaire
                 this._shopKey = shop.key;
             }
 
-            // Mutex is an instance field, so this lock only orders work within one object. The
-            // static dictionaries are still filled by whichever instance gets here first.
+            // Mutex is static like the dictionaries, so the first instance fills them while the
+            // others wait.
             lock (Mutex)
             {
                 if (PaysFidelisa == null)
@@ -995,7 +995,7 @@ namespace norroZo.Utilitaire
         public static Dictionary<string, long> PaysFidelisa;
         public static Dictionary<long, string> NoPaysFidelisa;
 
-        private object Mutex = new object();
+        private static object Mutex = new object();
 
         /// <summary>
         /// Builds both country maps from codeiso values shaped like "xx-yy". The part after the
@@ -1347,7 +1347,7 @@ LEFT JOIN typecarte as tc USING(no_typecarte)
 WHERE m.no_membre = {0}", no_membre)
                 , (SQLReaderResult data) =>
                 {
-                    data.DataReader.GetString(0).ToLower();
+                    data.DataReader.GetString(0)?.ToLower();
                     string cle = data.DataReader.GetString(1);
 
                     if (cle != "")

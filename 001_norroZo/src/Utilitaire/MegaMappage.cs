@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Text;
 using TemplateObjet.API;
 using RepGestionBase;
@@ -63,6 +64,7 @@ namespace norroZo.Utilitaire
             return GetCategory(ctx, categoryName, _DefaultMode);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public MegaMappageCategory GetCategory(ContexteMetier ctx, string categoryName, MegaMappageMode mode)
         {
             MegaMappageCategory category;
@@ -403,7 +405,7 @@ namespace norroZo.Utilitaire
             {
                 if (_CacheIn2Out != null)
                 {
-                    _CacheIn2Out.AddOrUpdate(no_interne, no_externe, (k, o) => { return no_externe; } );
+                    _CacheIn2Out.AddOrUpdate(no_interne, no_externe, (k, o) => { long raz; _CacheOut2In.TryRemove(o, out raz); return no_externe; } );
                     _CacheOut2In.AddOrUpdate(no_externe, no_interne, (k, o) => { return no_interne; } );
                 }
 

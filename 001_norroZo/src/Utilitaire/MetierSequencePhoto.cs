@@ -518,8 +518,8 @@ namespace norroZo.Utilitaire
 
                 foreach (TClassTable ListePhoto in this._SequencePhoto.GetTables("listesequencephoto"))
                 {
-                    // Only the first entry with that number is deleted.
-                    if ((long)ListePhoto["no_photo"] == No_Photo)
+                    // Only the first entry with that number is deleted; an unsaved one has none.
+                    if ((ListePhoto["no_photo"] as long?) == No_Photo)
                     {
                         TPhoto = ListePhoto.MagicNumber;
                         break;
