@@ -41,6 +41,13 @@ namespace Backend.Tests
             Assert.Equal(rows.Sum(r => (decimal)r.GetElement("somme")), total.GetElement("somme"));
             Assert.Equal(48.00m, total.GetElement("max"));
             Assert.Equal(new object[] { 68.00m, 72.00m, 56.40m }, new object[] { 1, 2, 3 }.Select(k => total.GetElement("somme", null, k)));
+
+            // A size that nothing was sold in: its column of the totals line is empty.
+            TestSite.Sql("INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (4, 'XL', 4)");
+            connector = Report(new ConnectorDesc.SortingField() { UID = "libelle_taille" });
+            connector.GlobalDefinition.Fields[1].DetailCustomSQL = "SELECT libelle FROM libtaille ORDER BY ordre";
+            connector.Init(Ctx);
+            Assert.Equal(new object[] { 68.00m, null }, new[] { "S", "XL" }.Select(k => connector.FetchTotal(Ctx).GetElement("somme", null, k)));
         }
 
         [Theory]

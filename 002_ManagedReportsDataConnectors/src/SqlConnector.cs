@@ -129,7 +129,7 @@ namespace ManagedReports.DataConnectors
                                         return val;
                                     return val2;
                                 case DataOperation.Sum:
-                                    return true;
+                                    return val || val2;
                             }
                         }
                         break;
@@ -1109,6 +1109,11 @@ namespace ManagedReports.DataConnectors
                                 while (result.DataReader.Read())
                                 {
                                     result.DataReader.GetValues(datasReaded);
+                                    for (Int32 i = 0; i < datasReaded.Length; i++)
+                                    {
+                                        if (datasReaded[i] is DBNull)
+                                            datasReaded[i] = null;
+                                    }
                                     totalRow.Merge(sqlQuery.UID, candidates, datasReaded);
                                 }
                             };
