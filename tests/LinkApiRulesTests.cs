@@ -100,6 +100,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ACallCutByTheNetworkIsTriedAgain()
+        {
+            using (var front = new FlakyFront(_Shop.Url, "PUT ", "=api_process HTTP"))
+            {
+                new LinkApiSenderEntrepots(Api(TestSite.Configuration(front.Url))).EnqueueModifications(_Ctx);
+                Api(TestSite.Configuration(front.Url)).LinkApiProcess();
+            }
+            Assert.Single(_Shop.Batches("warehouse"));
+            Assert.Equal(2, _Shop.State()["processed"]);
+            Assert.Equal(2, _Log.ToString().Split('\n').Count(l => l.Contains("WARNING")));
+        }
+
+        [Fact]
         public void TheModulesErrorBodyWinsOverTheHttpStatus()
         {
             var ex = Assert.Throws<LinkApiException>(() => Api().LinkApiSend(_Ctx, "api_inconnue"));

@@ -49,6 +49,7 @@ namespace Backend.Tests
             Assert.Equal(new DateTime(2026, 3, 9, 14, 30, 0), date.Value);
             Assert.Equal("<v><![CDATA[2026-03-09]]></v>", Write(date));
             Assert.True(new PrestaShopDate().IsEmpty);
+            Assert.True(Load<PrestaShopDate>("0000-00-00 00:00:00").IsEmpty);
 
             var text = Load<PrestaShopString>("a &lt; b");
             Assert.Equal("<v><![CDATA[a < b]]></v>", Write(text));

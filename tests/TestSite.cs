@@ -3,7 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Xml.Linq;
 using logger;
@@ -126,6 +130,66 @@ namespace Backend.Tests
             if (!_Process.HasExited)
                 _Process.Kill();
             _Process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// A front to a server on 127.0.0.1 that drops, once each, the first connection whose request
+    /// head holds one of the given texts, as a network failure would, and passes on the others.
+    /// </summary>
+    internal sealed class FlakyFront : IDisposable
+    {
+        private readonly TcpListener _Listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly List<string> _Drops;
+        public readonly string Url;
+
+        public FlakyFront(string url, params string[] drops)
+        {
+            var target = new Uri(url);
+            _Drops = drops.ToList();
+            _Listener.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)_Listener.LocalEndpoint).Port + target.AbsolutePath;
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = _Listener.AcceptTcpClient();
+                        ThreadPool.QueueUserWorkItem(_ => Pass(client, target.Port));
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private void Pass(TcpClient client, int port)
+        {
+            using (client)
+            {
+                var stream = client.GetStream();
+                var head = new List<byte>();
+                while (head.Count < 4 || Encoding.ASCII.GetString(head.Skip(head.Count - 4).ToArray()) != "\r\n\r\n")
+                    head.Add((byte)stream.ReadByte());
+                var text = Encoding.ASCII.GetString(head.ToArray());
+                lock (_Drops)
+                    if (_Drops.RemoveAll(d => text.Contains(d)) > 0)
+                        return;
+                using (var server = new TcpClient("127.0.0.1", port))
+                {
+                    var upstream = server.GetStream();
+                    upstream.Write(head.ToArray(), 0, head.Count);
+                    ThreadPool.QueueUserWorkItem(_ => { try { stream.CopyTo(upstream); } catch (Exception) { } });
+                    upstream.CopyTo(stream);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            _Listener.Stop();
         }
     }
 }

@@ -206,8 +206,10 @@ namespace sydaZo.PrestaShop.LinkApi
                             throw new Exception("Trop de redirections dans l'appel PrestaShop par le serveur");
                         // Auto redirect is off so the final Location can be kept in _ModuleURL and
                         // reused for every later call.
-                        var webResponseT = CreateWebClient(false).GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
+                        var webClientT = CreateWebClient(false);
+                        var webResponseT = webClientT.GetAsync(_ModuleURL, HttpCompletionOption.ResponseHeadersRead, cancelToken);
                         webResponseT.Wait();
+                        using (webClientT)
                         using (var webResponse = webResponseT.Result)
                         {
                             if (webResponse != null)
@@ -447,6 +449,20 @@ namespace sydaZo.PrestaShop.LinkApi
         }
 
         /// <summary>
+        /// vrai si l'erreur est une erreur de communication (IOException), seule ou enveloppée
+        /// par la tâche et le client HTTP
+        /// </summary>
+        static bool IsIOException(Exception ex)
+        {
+            for (; ex != null; ex = ex.InnerException)
+            {
+                if (ex is IOException)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
         /// envoi une requête standard au webservice lien 
         /// renvoi la string reçue 
         /// si un fichier est spécifié il est envoyé en PUT sinon c'est une requête GET
@@ -459,8 +475,8 @@ namespace sydaZo.PrestaShop.LinkApi
             string results;
             HttpClient webClient = GetWebClient();
 
-            // Only IOException is retried, with a 30 s pause between tries; other errors and the
-            // last IOException are thrown at once.
+            // Only IOException, even wrapped by the task and the HTTP client, is retried, with a
+            // 30 s pause between tries; other errors and the last IOException are thrown at once.
             while (tries > 0)
             {
                 ctx.ProgressTraitment.CancelCheck();
@@ -491,7 +507,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     SendTask.Result.EnsureSuccessStatusCode();
                     results = ReadAsString.Result;
                 }
-                catch (IOException x)
+                catch (Exception x) when (IsIOException(x))
                 {
                     ctx.ProgressTraitment.CancelCheck();
                     if (tries > 0)
@@ -552,6 +568,7 @@ namespace sydaZo.PrestaShop.LinkApi
                             { }
                             signal.WaitOne(timeRefresh);
                         }
+                        webClient2.Dispose();
                     });
 
                     var tries = 5;
@@ -582,7 +599,7 @@ namespace sydaZo.PrestaShop.LinkApi
                         {
                             this._Ctx.ProgressTraitment.CancelCheck();
                             bool tmpFailure = false;
-                            if (ex is IOException)
+                            if (IsIOException(ex))
                                 tmpFailure = true;
                             else if (ex is LinkApiException)
                                 tmpFailure = (ex as LinkApiException).Error.temporary;

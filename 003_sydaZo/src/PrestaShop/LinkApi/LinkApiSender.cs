@@ -432,7 +432,7 @@ namespace sydaZo.PrestaShop.LinkApi
                             photos_done++;
                         }
                     }
-                    ctx.Logs.DoStep("{0}/{1} ({2:0P})", photos_done, total_todo, (float)photos_done / total_todo);
+                    ctx.Logs.DoStep("{0}/{1} ({2:P0})", photos_done, total_todo, (float)photos_done / total_todo);
 
                     foreach (var pair in mapEtagPhotos)
                     {
@@ -453,7 +453,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                 }
                             }
                         }
-                        ctx.Logs.DoStep("{0}/{1} ({2:0P})", photos_done, total_todo, (float)photos_done / total_todo);
+                        ctx.Logs.DoStep("{0}/{1} ({2:P0})", photos_done, total_todo, (float)photos_done / total_todo);
                     }
                 }
             }

@@ -123,7 +123,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                                             // date, or at 23:59:59 on date_fin for the last
                                                                             // step. For example, date2 of 10 March gives a date1
                                                                             // step ending at 9 March 23:59:59.
-                                                                            if (dr.GetString(firstDateIndex + (i + 1)) == null)
+                                                                            if (i == 6 || dr.GetString(firstDateIndex + (i + 1)) == null)
                                                                             {
                                                                                 gestionTo = dr.GetDateTime(firstDateIndex + 7).Date.AddDays(1).AddSeconds(-1);
                                                                             }

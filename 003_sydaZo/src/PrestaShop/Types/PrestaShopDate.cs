@@ -33,9 +33,9 @@ namespace sydaZo.PrestaShop.Types
 
         protected override void OnLoadFrom(PrestaShopWebService webService, PrestaShopAttribute propAttribute, XmlNode readingNode)
         {
-            // If parsing fails, TryParse still writes to Value and leaves DateTime.MinValue, not
-            // the 1800 marker, so a bad date is not seen as empty.
-            DateTime.TryParse(readingNode.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.None, out Value);
+            // A date that does not parse, such as the shop's "0000-00-00", is the 1800 marker.
+            if (!DateTime.TryParse(readingNode.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.None, out Value))
+                Value = new DateTime(1800, 1, 1);
         }
 
         protected override void OnWriteTo(PrestaShopWebService webService, PrestaShopAttribute propAttribute, XmlWriter xmlWriter)
