@@ -11,7 +11,7 @@ namespace Examples
     /// <summary>
     /// The database server's upgrade, as the desktop program offers it: its main window open, the
     /// dialog shown over it for the version needed given on the command line. OK starts
-    /// upgrade_db.exe from the current folder.
+    /// upgrade_db.exe from the program's folder.
     /// </summary>
     public static class Example004
     {

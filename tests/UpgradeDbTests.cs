@@ -16,7 +16,8 @@ namespace Backend.Tests
 {
     /// <summary>
     /// The database server's upgrade dialog, the real form on the display of DISPLAY (Xvfb), on
-    /// the server of the environment; OK starts the stand-in upgrade_db.exe copied beside the tests.
+    /// the server of the environment; OK starts the stand-in upgrade_db.exe copied beside the tests,
+    /// whatever the current folder.
     /// </summary>
     public class UpgradeDbTests
     {
@@ -100,7 +101,7 @@ namespace Backend.Tests
             File.Delete(_Log);
             Environment.SetEnvironmentVariable("UPGRADE_DB_LOG", _Log);
             var folder = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            Directory.SetCurrentDirectory(Path.GetTempPath());
             try
             {
                 Load(v => (v.Major + 1).ToString());

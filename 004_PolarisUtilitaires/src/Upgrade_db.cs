@@ -53,7 +53,7 @@ namespace Polaris.Utilitaires
 
         private void vButtonTemplateOK_Click(object sender, EventArgs e)
         {
-            Process.Start(Directory.GetCurrentDirectory().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + "upgrade_db.exe");
+            Process.Start(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + "upgrade_db.exe");
             Close();
         }
 
