@@ -171,8 +171,9 @@ namespace Backend.Tests
             {
                 var stream = client.GetStream();
                 var head = new List<byte>();
-                while (head.Count < 4 || Encoding.ASCII.GetString(head.Skip(head.Count - 4).ToArray()) != "\r\n\r\n")
-                    head.Add((byte)stream.ReadByte());
+                int b;
+                while ((head.Count < 4 || Encoding.ASCII.GetString(head.Skip(head.Count - 4).ToArray()) != "\r\n\r\n") && (b = stream.ReadByte()) >= 0)
+                    head.Add((byte)b);
                 var text = Encoding.ASCII.GetString(head.ToArray());
                 lock (_Drops)
                     if (_Drops.RemoveAll(d => text.Contains(d)) > 0)
