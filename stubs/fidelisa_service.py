@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the outside loyalty service that the client FidelisaApi
-# (001_norroZo/src/Utilitaire/FidelisaApi.cs) talks to, for local runs and tests.
+# (Backend/norroZo/Utilitaire/FidelisaApi.cs) talks to, for local runs and tests.
 # It speaks the same HTTPS + JSON protocol and checks the same signed headers
 # (FIDELISA_JETON, FIDELISA_PROVIDER[_KEY], FIDELISA_APIUSER[_KEY]).
 #

@@ -1,5 +1,5 @@
 // Stand-in for upgrade_db.exe, the program that upgrades the site's database server, which the
-// upgrade dialog (004_PolarisUtilitaires, Upgrade_db) starts from the program's folder. The real
+// upgrade dialog (004, Backend/Polaris/Utilitaires/Upgrade_db.cs) starts from the program's folder. The real
 // program can't be had here. This one upgrades nothing: it appends one line saying it was started,
 // with its arguments and its folder, to the file named by UPGRADE_DB_LOG
 // (default /tmp/backend-upgrade_db.log), prints it, and exits.
