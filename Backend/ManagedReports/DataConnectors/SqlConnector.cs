@@ -500,7 +500,7 @@ namespace ManagedReports.DataConnectors
                                             }
                                             if (existsQueryBuilder.Length > 0)
                                                 existsQueryBuilder.Append(" UNION ");
-                                            existsQueryBuilder.Append("(SELECT DISTINCT" + OnExecuteQuery(((SQLQuery)query).Query).Substring(6));
+                                            existsQueryBuilder.Append("(SELECT DISTINCT" + OnExecuteQuery(query.Query).Substring(6));
                                             existsQueryBuilder.Append(")");
                                         }
                                     }
@@ -533,7 +533,7 @@ namespace ManagedReports.DataConnectors
                                             }
                                             if (existsQueryBuilder.Length > 0)
                                                 existsQueryBuilder.Append(" UNION ");
-                                            existsQueryBuilder.Append("(SELECT DISTINCT" + OnExecuteQuery(((SQLQuery)query).Query).Substring(6));
+                                            existsQueryBuilder.Append("(SELECT DISTINCT" + OnExecuteQuery(query.Query).Substring(6));
                                             existsQueryBuilder.Append(")");
                                         }
                                     }
