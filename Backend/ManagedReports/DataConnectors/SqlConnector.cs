@@ -896,12 +896,12 @@ namespace ManagedReports.DataConnectors
                                                             if (tables.Length > 0 && tables[0].Alias == tables[0].Table)
                                                             {
                                                                 String focusedTable = tables[0].Table + ".";
-                                                                String aliasedToten = "sorting_" + tables[0].Table + ".";
-                                                                tablesClause = (new Regex(@"\b(" + focusedTable + @")\b")).Replace(tablesClause, aliasedToten);
+                                                                String aliasedTable = "sorting_" + tables[0].Table + ".";
+                                                                tablesClause = (new Regex(@"\b(" + focusedTable + @")\b")).Replace(tablesClause, aliasedTable);
                                                                 tablesClause = (new Regex(@"\b(" + tables[0].Table + @")\b")).Replace(tablesClause, tables[0].Table + " AS sorting_" + tables[0].Table);
-                                                                joinKey = joinKey.Replace(focusedTable, aliasedToten);
-                                                                defaultValue = defaultValue.Replace(focusedTable, aliasedToten);
-                                                                joinValue = joinValue.Replace(focusedTable, aliasedToten);
+                                                                joinKey = joinKey.Replace(focusedTable, aliasedTable);
+                                                                defaultValue = defaultValue.Replace(focusedTable, aliasedTable);
+                                                                joinValue = joinValue.Replace(focusedTable, aliasedTable);
                                                             }
                                                             if (joinValue.Trim().StartsWith("''"))
                                                             {
