@@ -56,11 +56,11 @@ namespace norroZo.IMail
                 {
                     // Backslashes become '/' and a trailing '/' is forced, so that Path +
                     // attach.Name builds a file path inside the folder.
-                    string read_IMessageray_Adress = recipient.Replace("\\", "/");
-                    if (!read_IMessageray_Adress.EndsWith("/"))
-                        read_IMessageray_Adress += "/";
+                    string folderAddress = recipient.Replace("\\", "/");
+                    if (!folderAddress.EndsWith("/"))
+                        folderAddress += "/";
 
-                    var distURL = VNWURL.FromString(read_IMessageray_Adress);
+                    var distURL = VNWURL.FromString(folderAddress);
 
                     // ToSecureString is used wherever the URL is logged.
                     using (workingTraitment.Logs.Do("Envoi FTP sur {0}", distURL.ToSecureString()))
