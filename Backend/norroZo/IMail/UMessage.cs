@@ -235,8 +235,8 @@ namespace norroZo.IMail
         public bool RemoveRecipientsWithScheme(string scheme)
         {
             List<string> rm = new List<string>();
-            string[] inwpl = _MsgBaseElements.Recipients;
-            foreach (string s in inwpl)
+            string[] oldRecipients = _MsgBaseElements.Recipients;
+            foreach (string s in oldRecipients)
             {
                 if (UMessageModele.GetScheme(s) == scheme)
                     continue;
@@ -245,21 +245,21 @@ namespace norroZo.IMail
             _MsgBaseElements.Recipients = rm.ToArray();
             // Returns true when at least one recipient was removed. Unlike
             // ExtractRecipientsWithScheme, null or blank entries are passed to GetScheme here.
-            return (rm.Count != inwpl.Length);
+            return (rm.Count != oldRecipients.Length);
         }
 
         public bool RemoveRecipient(string recipientToRemove)
         {
             List<string> rm = new List<string>();
-            string[] inwpl = _MsgBaseElements.Recipients;
-            foreach (string s in inwpl)
+            string[] oldRecipients = _MsgBaseElements.Recipients;
+            foreach (string s in oldRecipients)
             {
                 if (s == recipientToRemove)
                     continue;
                 rm.Add(s);
             }
             _MsgBaseElements.Recipients = rm.ToArray();
-            return (rm.Count != inwpl.Length);
+            return (rm.Count != oldRecipients.Length);
         }
 
 
