@@ -373,8 +373,8 @@ namespace norroZo.IMail
             {
                 // The comparison is case-insensitive: "{{MAG}}" and "{{mag}}" both select the shop
                 // name and address.
-                string systemNameUpper = systemName.ToLower();
-                if (systemNameUpper == "{{mag}}")
+                string systemNameLower = systemName.ToLower();
+                if (systemNameLower == "{{mag}}")
                 {
                     // If several rows match, the last row read wins; if none match, the literal
                     // system name is kept.
