@@ -902,8 +902,8 @@ namespace norroZo.IMail
 		{
 			// <br>, <br/> and </p> become line breaks, every other tag is removed, and entities are
 			// decoded afterwards.
-			Regex lf2br = new Regex(@"(\<[^\>]+\>)", RegexOptions.Compiled);
-			message = lf2br.Replace(message, new MatchEvaluator(
+			Regex tagExp = new Regex(@"(\<[^\>]+\>)", RegexOptions.Compiled);
+			message = tagExp.Replace(message, new MatchEvaluator(
 				delegate(Match match)
 				{
 					string val = match.Groups[0].Value;
