@@ -160,13 +160,13 @@ namespace norroZo.Utilitaire
                 {
                     // The filter written for the sequencephoto alias is rewritten to the l alias
                     // to count photos with the same conditions.
-                    SQLDirectReader QueryNomCompleteTable = new SQLDirectReader(e.ContexteMetier.Pool, String.Format("SELECT COUNT(no_photo) FROM listesequencephoto AS l WHERE {0}", Conditions.Replace("sequencephoto.", "l.")));
-                    QueryNomCompleteTable.DatasTraitment += (SQLDirectReader Reader, SQLReaderResult SqlDataResult) =>
+                    SQLDirectReader QueryCountPhoto = new SQLDirectReader(e.ContexteMetier.Pool, String.Format("SELECT COUNT(no_photo) FROM listesequencephoto AS l WHERE {0}", Conditions.Replace("sequencephoto.", "l.")));
+                    QueryCountPhoto.DatasTraitment += (SQLDirectReader Reader, SQLReaderResult SqlDataResult) =>
                     {
                         if (SqlDataResult.DataReader.Read())
                             _NbPhoto = SqlDataResult.DataReader.GetInt32(0);
                     };
-                    QueryNomCompleteTable.Execute(e.ContexteMetier.ProgressTraitment);
+                    QueryCountPhoto.Execute(e.ContexteMetier.ProgressTraitment);
                 }
 
                 if (_NbPhoto == 0)
