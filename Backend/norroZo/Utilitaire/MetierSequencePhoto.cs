@@ -343,9 +343,9 @@ namespace norroZo.Utilitaire
         {
             List<Photo> Photos = new List<Photo>();
 
-            foreach (TClassTable ListePhoto in ((TClassTable)this._SequencePhoto.GetTables("listesequencephoto")).A_Afficher)
+            foreach (TClassTable ListePhoto in this._SequencePhoto.GetTables("listesequencephoto").A_Afficher)
             {
-                TClassTable DataPhoto = (TClassTable)ListePhoto.GetTable("photo");
+                TClassTable DataPhoto = ListePhoto.GetTable("photo");
                 if ((TypeQuarantaine)DataPhoto["quarantaine"] == TypeQuarantaine.Normal)
                 {
                     if (!ListePhoto.A_Supprimer)
@@ -371,9 +371,9 @@ namespace norroZo.Utilitaire
         {
             List<String> No_Photos = new List<String>();
 
-            foreach (TClassTable ListePhoto in ((TClassTable)this._SequencePhoto.GetTables("listesequencephoto")).A_Afficher)
+            foreach (TClassTable ListePhoto in this._SequencePhoto.GetTables("listesequencephoto").A_Afficher)
             {
-                TClassTable DataPhoto = (TClassTable)ListePhoto.GetTable("photo");
+                TClassTable DataPhoto = ListePhoto.GetTable("photo");
                 No_Photos.Add(DataPhoto["no_photo"].ToString());
             }
 
@@ -391,9 +391,9 @@ namespace norroZo.Utilitaire
 
                 try
                 {
-                    foreach (TClassTable ListePhoto in ((TClassTable)this._SequencePhoto.GetTables("listesequencephoto")).A_Afficher)
+                    foreach (TClassTable ListePhoto in this._SequencePhoto.GetTables("listesequencephoto").A_Afficher)
                     {
-                        if (ListePhoto.A_Supprimer == false && (TypeQuarantaine)((TClassTable)ListePhoto.GetTable("photo"))["quarantaine"] == TypeQuarantaine.Normal)
+                        if (ListePhoto.A_Supprimer == false && (TypeQuarantaine)ListePhoto.GetTable("photo")["quarantaine"] == TypeQuarantaine.Normal)
                             CountPhoto++;
                     }
 
@@ -407,7 +407,7 @@ namespace norroZo.Utilitaire
 
             // The cache is never above zero when empty, so this returns 0 for both empty and
             // stale-after-error cases.
-            return (this._CacheCountPhoto > 0 ? (Int32)this._CacheCountPhoto : 0);
+            return (this._CacheCountPhoto > 0 ? this._CacheCountPhoto : 0);
         }
         #endregion
 
@@ -596,7 +596,7 @@ namespace norroZo.Utilitaire
         public void SetSequencePhotoPhoto(MagicNumber MagicListPhoto, Drawing.Image Photo)
         {
             (
-                (TPhoto)((TClassTable)this._SequencePhoto.GetTables("listesequencephoto"))[MagicListPhoto].GetTable("photo")
+                (TPhoto)this._SequencePhoto.GetTables("listesequencephoto")[MagicListPhoto].GetTable("photo")
             ).SetImage(Photo, this.GetPhotoMaxSize());
         }
 
