@@ -176,8 +176,7 @@ namespace norroZo.Utilitaire
         /// </summary>
         public object GetCustomVolatilePropertyForNoExterne(ContexteMetier ctx, string no_externe)
 		{
-            long _interne = Externe2Interne( ctx, no_externe);
-            return GetCustomVolatilePropertyForNoInterne(ctx, _interne);
+            return GetCustomVolatilePropertyForNoInterne(ctx, Externe2Interne( ctx, no_externe));
 		}
 
         public void SetCustomVolatilePropertyForNoInterne ( ContexteMetier ctx, long no_interne, object propertyValue)
