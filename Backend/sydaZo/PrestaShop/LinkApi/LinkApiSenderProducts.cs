@@ -267,7 +267,7 @@ namespace sydaZo.PrestaShop.LinkApi
                     _API.Configuration.NoSite,
                     data[0],
                     _API.Configuration.NoMagasinRef),
-                    (tt, result) =>
+                    (reader, result) =>
                     {
                         for (int i = 0; i < result.DataReader.FieldCount; i++)
                         {

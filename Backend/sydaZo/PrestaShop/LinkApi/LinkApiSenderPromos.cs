@@ -94,7 +94,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                                             sp.no_article = {no_article} AND
                                                             se.internet AND se.code = '' AND
                                                             sp.quarantaine = 0 AND se.quarantaine = 0 AND sm.quarantaine = 0 AND CURRENT_DATE <= sm.date_fin AND
-                                                            (sm.no_magasin = {_API.Configuration.NoMagasinRef} OR sm.no_magasin IS NULL)", delegate (SQLDirectReader tt, SQLReaderResult result)
+                                                            (sm.no_magasin = {_API.Configuration.NoMagasinRef} OR sm.no_magasin IS NULL)", delegate (SQLDirectReader reader, SQLReaderResult result)
                                                             {
                                                                 IDataReader dr = result.DataReader;
                                                                 while (dr.Read())
