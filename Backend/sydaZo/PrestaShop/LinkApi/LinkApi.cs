@@ -198,9 +198,9 @@ namespace sydaZo.PrestaShop.LinkApi
                     // on forever.
                     int tries = 10;
 
-                    bool wait = false;
+                    bool answered = false;
 
-                    while (!wait)
+                    while (!answered)
                     {
                         if (tries-- <= 0)
                             throw new Exception("Trop de redirections dans l'appel PrestaShop par le serveur");
@@ -227,7 +227,7 @@ namespace sydaZo.PrestaShop.LinkApi
                                 {
                                     // Any status other than a redirect ends the loop; 404 means
                                     // the module is missing and leaves the legacy mode on.
-                                    wait = true;
+                                    answered = true;
 
                                     if (webResponse.StatusCode == HttpStatusCode.OK)
                                     {
