@@ -208,7 +208,7 @@ namespace sydaZo.PrestaShop.LinkApi
         {
             // Bit 1 of the options turns on the purchase price. _DumpPA is not read anywhere in
             // this class.
-            _DumpPA = ((int)api.Configuration._SpecificConfig.Options & 1) > 0;
+            _DumpPA = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.SyncPurchasePrice) > 0;
             _DumpPV = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.DontManagePrice) == 0;
         }
 

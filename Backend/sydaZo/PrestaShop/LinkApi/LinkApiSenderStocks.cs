@@ -42,7 +42,7 @@ namespace sydaZo.PrestaShop.LinkApi
             // Each flag is on unless its option bit is set, except purchase price, which needs bit
             // 1.
             _DumpEAN = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.DontUseGENCODEToSync) == 0;
-            _DumpPA = ((int)api.Configuration._SpecificConfig.Options & 1) > 0;
+            _DumpPA = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.SyncPurchasePrice) > 0;
             _DumpPV = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.DontManagePrice) == 0;
             _DumpStock = (api.Configuration._SpecificConfig.Options & PrestaShopSyncOptions.NoStockSync) == 0;
         }
