@@ -562,7 +562,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
                                 var avancement = SerializableJSON<LinkApiProgress>.LoadFromJSON(readAsString.Result);
                                 if (avancement != null)
-                                    logproc.StepArgs = new object[4] { avancement.done, avancement.todo, avancement.todo > 0 ? (float)avancement.done / (float)avancement.todo : 0, avancement.err };
+                                    logproc.StepArgs = new object[4] { avancement.done, avancement.todo, avancement.todo > 0 ? (float)avancement.done / avancement.todo : 0, avancement.err };
                             }
                             catch
                             { }
