@@ -98,7 +98,7 @@ namespace sydaZo.PrestaShop.LinkApi
 
             // The alias m is reused here for modele. The m in the inner query is magasin and is
             // not visible outside it.
-            string result = string.Format(@" FROM ({0}) AS ga
+            return string.Format(@" FROM ({0}) AS ga
                                             LEFT JOIN libtaille AS lt ON (lt.no_libtaille = ga.no_libtaille)
                                             LEFT JOIN critmod AS c ON (c.no_critmod = ga.no_critmod)
                                             LEFT JOIN si_critmod AS sic ON (sic.no_critmod = c.no_critmod AND sic.no_si_site = {1})
@@ -107,8 +107,6 @@ namespace sydaZo.PrestaShop.LinkApi
                                                 c.quarantaine = 0 AND m.quarantaine = 0 AND
                                                 lt.libelle <> '.' AND lt.libelle <> ''
                                         ", gaPart, api.Configuration.NoSite);
-
-            return result;
         }
 
         #endregion

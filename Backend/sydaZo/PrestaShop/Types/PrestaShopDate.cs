@@ -17,8 +17,7 @@ namespace sydaZo.PrestaShop.Types
         {
             get
             {
-                DateTime v = this.Value;
-                return v.Year == 1800;
+                return this.Value.Year == 1800;
             }
         }
 
