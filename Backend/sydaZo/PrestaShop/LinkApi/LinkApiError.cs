@@ -1,6 +1,3 @@
-using LoadResources;
-using System;
-
 namespace sydaZo.PrestaShop.LinkApi
 {
     /// <summary>
