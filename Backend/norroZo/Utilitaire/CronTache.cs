@@ -120,7 +120,7 @@ namespace norroZo.Utilitaire
                             {
                                 // on crée le flux de sortie
                                 ZipSecurizedArchive zip = new ZipSecurizedArchive(destZip);
-                                ((DeflaterOutputStream)zip).Password = null;
+                                zip.Password = null;
                                 try
                                 {
                                     zip.AddFile(path_orig, ResultsFinalNames[i]);
