@@ -151,8 +151,7 @@ namespace norroZo.Utilitaire
                     }
                 }
 
-                string Sc = UploadURL.Protocol.ToLower();
-                switch (Sc)
+                switch (UploadURL.Protocol.ToLower())
                 {
                         // protocole FTP
                     case "sftp":
@@ -1078,9 +1077,8 @@ namespace norroZo.Utilitaire
 
                             // The duration is only shown when a next run exists; en is always set
                             // by the time this line runs.
-                            TimeSpan t3 = en - bg;
                             message.AppendLine("<p class=\"notes\">");
-                            message.AppendLine(LoadPack.StringFormat("La tâche a été effectuée en {0}.", LoadPack.FormatDuration(t3)));
+                            message.AppendLine(LoadPack.StringFormat("La tâche a été effectuée en {0}.", LoadPack.FormatDuration(en - bg)));
                             message.AppendLine("</p>");
                         }
                         message.AppendLine("");
@@ -1220,8 +1218,7 @@ namespace norroZo.Utilitaire
         /// <returns></returns>
         public RepGestionBase.Replication.Instruction InstructionDelete()
         {
-            TypeQuarantaine qr = TypeQuarantaine.Interdit;
-            return new RepGestionBase.Replication.InstructionQuarantaine("crontab", this.NoTache, qr);
+            return new RepGestionBase.Replication.InstructionQuarantaine("crontab", this.NoTache, TypeQuarantaine.Interdit);
         }
 
         /// <summary>

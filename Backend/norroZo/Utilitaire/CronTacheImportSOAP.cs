@@ -81,8 +81,7 @@ namespace norroZo.Utilitaire
                                 From = submail.GetHeaderValue("From", "");
                                 // Splits a From header of the form "Name" <address>; any other
                                 // form keeps the whole header as both name and email.
-                                var r = new Regex("^\"(.*)\" <(.*)>$");
-                                m = r.Match(From);
+                                m = new Regex("^\"(.*)\" <(.*)>$").Match(From);
 
                                 if (m.Success && m.Groups.Count > 2 && m.Groups[1].Success && m.Groups[2].Success)
                                 {
