@@ -571,27 +571,27 @@ namespace norroZo.Utilitaire
                 //--
                 if (_Annee != null && _Annee.Length > 0)
                 {
-                    bool Fn = false;
+                    bool found = false;
 
                     for (int i = 0; i < _Annee.Length; i++)
                     {
                         if (now.Year < _Annee[i])
                         {
                             res = true;
-                            Fn = true;
+                            found = true;
                             // on recale avec les minutes
                             now = new DateTime(_Annee[i], 1, 1, us_hour, us_min, 0);
                             break;
                         }
                         if (now.Year == _Annee[i])
                         {
-                            Fn = true;
+                            found = true;
                             break;
                         }
                     }
 
                     // impossible de trouver la prochaine année on retourne la date de fin
-                    if (Fn == false || now.Year > (DateTime.Now.Year + 20))
+                    if (found == false || now.Year > (DateTime.Now.Year + 20))
                     {
                         // January 1 2000 is the "no next run" sentinel; callers test nextrun.Year
                         // > 2000 to tell a real date from it.
