@@ -166,10 +166,10 @@ namespace norroZo.Utilitaire
                     case "file":
                         // Slashes are normalised and a trailing separator is added so the final
                         // name can be appended directly.
-                        string replace = UploadURL.Path.Replace(Path.AltDirectorySeparatorChar,Path.DirectorySeparatorChar);
-                        if (replace.Length > 0 && replace[replace.Length - 1] != Path.AltDirectorySeparatorChar && replace[replace.Length - 1] != Path.DirectorySeparatorChar)
+                        string destDir = UploadURL.Path.Replace(Path.AltDirectorySeparatorChar,Path.DirectorySeparatorChar);
+                        if (destDir.Length > 0 && destDir[destDir.Length - 1] != Path.AltDirectorySeparatorChar && destDir[destDir.Length - 1] != Path.DirectorySeparatorChar)
                         {
-                            replace = replace + Path.DirectorySeparatorChar;
+                            destDir = destDir + Path.DirectorySeparatorChar;
                         }
 
                         for (int i = 0; i < ResultsFiles.Length; i++)
@@ -177,9 +177,9 @@ namespace norroZo.Utilitaire
                             if (ResultsFiles[i] != "")
                             {
                                 // on effece le anciens resultats
-                                File.Delete(replace + ResultsFinalNames[i]);
+                                File.Delete(destDir + ResultsFinalNames[i]);
                                 // on met à jour la marque le l'intie-côté
-                                File.Move(ResultsFiles[i], replace + ResultsFinalNames[i]);
+                                File.Move(ResultsFiles[i], destDir + ResultsFinalNames[i]);
                             }
                         }
                     break;
