@@ -504,8 +504,8 @@ namespace norroZo.Utilitaire
 
             // These stay 0 when minutes or hours are "*", so any jump to a later hour, day or year
             // lands on minute 0 or hour 0.
-            int us_min = 0;
-            int us_hour = 0;
+            int first_min = 0;
+            int first_hour = 0;
             bool res;
 
             //--
@@ -514,7 +514,7 @@ namespace norroZo.Utilitaire
             if (_Minutes != null && _Minutes.Length > 0)
             {
                 res = false;
-                us_min = _Minutes[0];
+                first_min = _Minutes[0];
                 for (int i = 0; i < _Minutes.Length; i++)
                 {
                     if (now.Minute <= _Minutes[i])
@@ -528,7 +528,7 @@ namespace norroZo.Utilitaire
                 if (!res)
                 {
                     // e.g. minutes "0,30" at 10:45 give 11:00.
-                    now = (new DateTime(now.Year, now.Month, now.Day, now.Hour, us_min, 0)).AddHours(1);
+                    now = (new DateTime(now.Year, now.Month, now.Day, now.Hour, first_min, 0)).AddHours(1);
                 }
             }
             
@@ -538,14 +538,14 @@ namespace norroZo.Utilitaire
             if (_Heures != null && _Heures.Length > 0)
             {
                 res = false;
-                us_hour = _Heures[0];
+                first_hour = _Heures[0];
                 for (int i = 0; i < _Heures.Length; i++)
                 {
                     if (now.Hour < _Heures[i])
                     {
                         res = true;
                         // on recale avec les minutes
-                        now = new DateTime(now.Year, now.Month, now.Day, _Heures[i], us_min, 0);
+                        now = new DateTime(now.Year, now.Month, now.Day, _Heures[i], first_min, 0);
                         break;
                     }
                     if (now.Hour == _Heures[i])
@@ -556,7 +556,7 @@ namespace norroZo.Utilitaire
                 }
                 if (!res)
                 {
-                    now = (new DateTime(now.Year, now.Month, now.Day, us_hour, us_min, 0)).AddDays(1);
+                    now = (new DateTime(now.Year, now.Month, now.Day, first_hour, first_min, 0)).AddDays(1);
                 }
             }
 
@@ -580,7 +580,7 @@ namespace norroZo.Utilitaire
                             res = true;
                             found = true;
                             // on recale avec les minutes
-                            now = new DateTime(_Annee[i], 1, 1, us_hour, us_min, 0);
+                            now = new DateTime(_Annee[i], 1, 1, first_hour, first_min, 0);
                             break;
                         }
                         if (now.Year == _Annee[i])
@@ -620,7 +620,7 @@ namespace norroZo.Utilitaire
                             return new DateTime(2000, 1, 1);
                         }
 
-                        now = new DateTime(now.Year, now.Month, now.Day, us_hour, us_min, 0).AddDays(1);
+                        now = new DateTime(now.Year, now.Month, now.Day, first_hour, first_min, 0).AddDays(1);
                     }
                 }
             }
