@@ -1228,7 +1228,7 @@ WHERE m.quarantaine = 0 and (m.mail <> '' or m.tel1 <> '') AND m.no_membre = {0}
         {
             if (this._IsError)
                 return false;
-            bool test = false;
+            bool matched = false;
             ctx.SQLReader(string.Format(@"SELECT n_point, tc.libelle, COALESCE((SELECT MAX(cle) FROM cachemembre as cm WHERE cm.no_membre = m.no_membre), '')
 FROM membre as m
 LEFT JOIN carte as c USING(no_membre)
@@ -1267,13 +1267,13 @@ WHERE c.no_carte = {0}", no_carte)
                                 correction.reason = raison;
                                 if (correction.points != 0)
                                     this.SetPoint(correction);
-                                test = true;
+                                matched = true;
                             }
                         }
                     }
                 });
 
-            return test;
+            return matched;
         }
 
         /// <summary>
