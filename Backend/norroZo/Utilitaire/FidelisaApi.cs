@@ -63,16 +63,16 @@ namespace norroZo.Utilitaire
             // The token lies between 0 and 99999998. The signed text is the identifier with the
             // token's decimal digits appended, for example a provider "p" with token 42 signs
             // "p42".
-            int rnd = this.rnd.Next(99999999);
+            int token = this.rnd.Next(99999999);
 
-            request.Headers.Add("FIDELISA_JETON", rnd.ToString());
+            request.Headers.Add("FIDELISA_JETON", token.ToString());
             request.Headers.Add("FIDELISA_PROVIDER", _provider);
-            request.Headers.Add("FIDELISA_PROVIDER_KEY", SignRequest(_provider + rnd, _providerKey));
+            request.Headers.Add("FIDELISA_PROVIDER_KEY", SignRequest(_provider + token, _providerKey));
 
             if (withshop)
             {
                 request.Headers.Add("FIDELISA_APIUSER", _shop);
-                request.Headers.Add("FIDELISA_APIUSER_KEY", SignRequest(_shop + rnd, _shopKey));
+                request.Headers.Add("FIDELISA_APIUSER_KEY", SignRequest(_shop + token, _shopKey));
             }
         }
 
